@@ -14,6 +14,7 @@ using RendaLia.Docker;
 using RendaLia.Health;
 using RendaLia.Helpers;
 using RendaLia.Helpers.Updates;
+using RendaLia.Http.Helpers;
 using RendaLia.OS.Systemd;
 using RendaLia.OS.WireGuard;
 using RendaLia.Services;

@@ -67,3 +67,5 @@ global using System.Text.Json.Serialization;
 global using System.Web;
 global using System.ComponentModel;
 global using System.ComponentModel.DataAnnotations;
+global using Instance = BOSCommon.Helpers.Instance;
+global using RendaLia.Web.Infrastructure.Archives;

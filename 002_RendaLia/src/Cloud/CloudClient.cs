@@ -4,13 +4,13 @@ using System.Net.Http.Json;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Web;
-using NORSAVANCommon;
-using NORSAVANCommon.Helpers;
-using NORSAVANCommon.Helpers.Serialization;
-using NORSAVANCommon.Interfaces;
-using NORSAVANCloud.Interfaces;
-using NORSAVANCommon.Extensions;
-using NORSAVANCloud.Data;
+using BOSCommon;
+using BOSCommon.Helpers;
+using BOSCommon.Helpers.Serialization;
+using BOSCommon.Interfaces;
+using BOSCloud.Interfaces;
+using BOSCommon.Extensions;
+using BOSCloud.Data;
 using Microsoft.AspNetCore.WebUtilities;
 using RendaLia.Helpers;
 using System.Text.Json;
@@ -27,8 +27,8 @@ public class CloudClient : ICloud
     /// Both values come from the running server's licence each time they are read, so a newly
     /// registered licence takes effect at once.
     /// </summary>
-    public int ServerId => NORSAVANCommon.Helpers.Instance.RendaLiaInstance.Server.License.ID;
-    public string MachineId => NORSAVANCommon.Helpers.Instance.RendaLiaInstance.Server.License.MachineID;
+    public int ServerId => BOSCommon.Helpers.Instance.RendaLiaInstance.Server.License.ID;
+    public string MachineId => BOSCommon.Helpers.Instance.RendaLiaInstance.Server.License.MachineID;
 
     private readonly string _url;
 
@@ -36,7 +36,7 @@ public class CloudClient : ICloud
 
     public CloudClient()
     {
-        _url = NORSAVANUrls.APIUrl + "api/rendalia/";
+        _url = BOSUrls.APIUrl + "api/rendalia/";
         HttpClient = new HttpClient
         {
             BaseAddress = new Uri(_url),
@@ -81,7 +81,7 @@ public class CloudClient : ICloud
     public async Task<UpdateData> GetUpdatesSemanticVersion(string type)
     {
         var versionParams = HttpUtility.ParseQueryString(string.Empty);
-        versionParams["semanticVersion"] = NORSAVANCommon.Helpers.Instance.GlobalVariables.GetNorsavanBuildVersionString();
+        versionParams["semanticVersion"] = BOSCommon.Helpers.Instance.GlobalVariables.GetBosBuildVersionString();
         versionParams["type"] = type;
         versionParams["rid"] = GetRid();
         var queryString = versionParams.ToString();
@@ -110,7 +110,7 @@ public class CloudClient : ICloud
         });
         var result = await HttpClient.GetAsync(queryString);
         
-        // NORSAVANCloud returns 404 when no matching build is available.
+        // BOSCloud returns 404 when no matching build is available.
         if (result.StatusCode == HttpStatusCode.NotFound)
             return null;
         
@@ -121,7 +121,7 @@ public class CloudClient : ICloud
     }
 
     /// <summary>
-    /// Get the HardwareData for the HardwareGuard Dashboard on NORSAVANCloud.cs
+    /// Get the HardwareData for the HardwareGuard Dashboard on BOSCloud.cs
     /// </summary>
     /// <param name="serverId"></param>
     /// <returns></returns>
@@ -235,14 +235,14 @@ public class CloudClient : ICloud
     /// </summary>
     public static HttpContent ContentJson(object obj)
     {
-        return new StringContent(NorsavanSerializer.Serialize(obj), Encoding.UTF8, "application/json");
+        return new StringContent(BosSerializer.Serialize(obj), Encoding.UTF8, "application/json");
     }
 
     public async Task<List<UpdateData>> GetAvailablePullRequestBuildsAsync(CancellationToken token)
     {
         var queryString = QueryHelpers.AddQueryString("GetLatestPullRequests", new Dictionary<string, string?>
         {
-            {"version", NORSAVANCommon.Helpers.Instance.GlobalVariables.GetNorsavanBuildVersionString()},
+            {"version", BOSCommon.Helpers.Instance.GlobalVariables.GetBosBuildVersionString()},
             {"rid", GetRid()}
         });
 

@@ -16,6 +16,8 @@ using File = System.IO.File;
 
 namespace RendaLia.Helpers;
 
+using OS = BOSCommon.Helpers.Hardware.OS;
+
 public class UpdatesHandler
 {
     private System.Timers.Timer mUpdateTimer;

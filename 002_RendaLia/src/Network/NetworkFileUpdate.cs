@@ -1,4 +1,4 @@
-using NORSAVANCommon.Helpers;
+using BOSCommon.Helpers;
 using RendaLia.OS.Systemd;
 
 namespace RendaLia.Network;

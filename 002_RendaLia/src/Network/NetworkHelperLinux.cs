@@ -9,6 +9,10 @@ using BOSCommon.Interfaces;
 
 namespace RendaLia.Network;
 
+using OS = BOSCommon.Helpers.Hardware.OS;
+using NetworkInterface = BOSCommon.Services.Network.NetworkInterface;
+using NetworkInterfaceType = BOSCommon.Services.Network.NetworkInterfaceType;
+
 public class NetworkHelperLinux : INetworkHelper
 {
     public NetworkAdapterSettings? GetDefaultAdapter()

@@ -1,5 +1,5 @@
-using NORSAVANCommon.Helpers.Hardware;
-using NORSAVANCommon.Log.Common;
+using BOSCommon.Helpers.Hardware;
+using BOSCommon.Log.Common;
 using System;
 using System.IO;
 using System.Threading.Tasks;
@@ -29,7 +29,7 @@ namespace RendaLia.OS
         /// <summary>
         /// Runs the script and returns its output.
         /// </summary>
-        public static Task<string> RunScriptAsync() => NORSAVANCommon.Helpers.Hardware.OS.StartProcessAndReadOutputAsync("bash", $"\"{ScriptPath}\"");
+        public static Task<string> RunScriptAsync() => BOSCommon.Helpers.Hardware.OS.StartProcessAndReadOutputAsync("bash", $"\"{ScriptPath}\"");
 
         /// <summary>
         /// Applies the rule from this version if the state file says it is needed, otherwise does nothing.
@@ -46,7 +46,7 @@ namespace RendaLia.OS
                     // Only the final line of output is logged; trailing newline gives an empty
                     // last line.
                     string last = output.Split('\n')[^1].Trim();
-                    log(MessageType.Info, "Firewall rule against CVE-2026-98432: " + last + ".", null);
+                    log(MessageType.Information, "Firewall rule against CVE-2026-98432: " + last + ".", null);
                 }
             }
             catch (Exception ex)

@@ -1,4 +1,4 @@
-using NORSAVANCommon.Helpers.Hardware;
+using BOSCommon.Helpers.Hardware;
 using System;
 using System.Collections.Generic;
 using System.IO;

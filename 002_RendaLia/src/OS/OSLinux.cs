@@ -1,6 +1,6 @@
-using NORSAVANCommon.Helpers.Hardware;
-using NORSAVANCommon.Interfaces;
-using NORSAVANCommon.Log.Common;
+using BOSCommon.Helpers.Hardware;
+using BOSCommon.Interfaces;
+using BOSCommon.Log.Common;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -22,11 +22,11 @@ namespace RendaLia.OS
             try
             {
                 // Status lights only on version 3 hardware that is a Raspberry Pi or unidentified.
-                if(NORSAVANCommon.Helpers.Instance.RendaLiaInstance.Server.HardwareInfo.HardwareType is HardwareInfo.HardwareTypeEnum.RaspberryPi or HardwareInfo.HardwareTypeEnum.Unknown && NORSAVANCommon.Helpers.Instance.RendaLiaInstance.Server.HardwareInfo.HardwareVersion == 3)
+                if(BOSCommon.Helpers.Instance.RendaLiaInstance.Server.HardwareInfo.HardwareType is HardwareInfo.HardwareTypeEnum.RaspberryPi or HardwareInfo.HardwareTypeEnum.Unknown && BOSCommon.Helpers.Instance.RendaLiaInstance.Server.HardwareInfo.HardwareVersion == 3)
                 {
-                    NORSAVANCommon.Helpers.Hardware.StatusLights.Start();
+                    BOSCommon.Helpers.Hardware.StatusLights.Start();
                 }
-                NORSAVANCommon.Helpers.Hardware.ResetButton.Start();
+                BOSCommon.Helpers.Hardware.ResetButton.Start();
             }
             catch (Exception ex)
             {                
@@ -36,20 +36,20 @@ namespace RendaLia.OS
             // Runs in the background; StopAsync waits for it so shutdown does not cut off the
             // state file write.
             _ipOptionsFilter = IpOptionsFilter.SetUpAsync(Path.Combine(Program.LocalDir, "IpOptionsFilterAppliedFor.txt"),
-                (type, message, ex) => NORSAVANCommon.Helpers.Instance.RendaLiaInstance.Server.LogDeviceMessage(type, "NORSAVANCommon", "Server", message, ex),
+                (type, message, ex) => BOSCommon.Helpers.Instance.RendaLiaInstance.Server.LogDeviceMessage(type, "BOSCommon", "Server", message, ex),
                 IpOptionsFilter.RunScriptAsync);
         }
 
         public async Task StopAsync()
         {
-            await NORSAVANCommon.Helpers.Hardware.StatusLights.StopAsync();
+            await BOSCommon.Helpers.Hardware.StatusLights.StopAsync();
             await _ipOptionsFilter;
         }
 
         public System.Collections.Generic.List<string> GetSerialPortNames()
         {
             // Serial ports on Raspberry Pi devices have the form "/dev/serial/by-path/platform-XXX:XXX"
-            var serialPortNames = NORSAVANCommon.Helpers.Hardware.OS.StartProcessLines("ls", "/dev/serial/by-path/")
+            var serialPortNames = BOSCommon.Helpers.Hardware.OS.StartProcessLines("ls", "/dev/serial/by-path/")
                 .Select(line => "/dev/serial/by-path/" + line).ToList();
             
             // Added always, whether or not the device exists.
@@ -73,7 +73,7 @@ namespace RendaLia.OS
         /// <remarks>The sleep gives the clients time to notice before the server goes away.</remarks>
         private static void StartOnceClientsNoticed(string command)
         {
-            NORSAVANCommon.Helpers.Hardware.OS.StartProcessAsync("sh", $"-c \"sleep 3; {command}\"");
+            BOSCommon.Helpers.Hardware.OS.StartProcessAsync("sh", $"-c \"sleep 3; {command}\"");
         }
 
         /// <summary>
@@ -82,7 +82,7 @@ namespace RendaLia.OS
         public int GetCpuUsage()
         {
             decimal? cpuUsage = null;
-            foreach (string line in NORSAVANCommon.Helpers.Hardware.OS.StartProcessLines("top", "-bn1"))
+            foreach (string line in BOSCommon.Helpers.Hardware.OS.StartProcessLines("top", "-bn1"))
             {
                 if (line.StartsWith("%Cpu(s)"))
                 {
@@ -94,7 +94,7 @@ namespace RendaLia.OS
             // as -1.
             if (cpuUsage is null or < 0 or > 100)
             {
-                NORSAVANCommon.Helpers.Instance.RendaLiaInstance.Server.Debug("Unable to retrieve CPU usage");
+                BOSCommon.Helpers.Instance.RendaLiaInstance.Server.Debug("Unable to retrieve CPU usage");
                 return -1;
             }
             return Convert.ToInt32(cpuUsage);
@@ -126,7 +126,7 @@ namespace RendaLia.OS
             {
                 // The second line of "free -m" is the memory row; columns 1 and 2 are total and
                 // used.
-                string[] values = NORSAVANCommon.Helpers.Hardware.OS.StartProcessLines("free", "-m").GetValue(1).ToString().Split(null, StringSplitOptions.RemoveEmptyEntries);
+                string[] values = BOSCommon.Helpers.Hardware.OS.StartProcessLines("free", "-m")[1].ToString().Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
                 double total = double.Parse(values[1]);
                 double used = double.Parse(values[2]);
                 return Convert.ToInt32((used / total) * 100); ;
@@ -150,7 +150,7 @@ namespace RendaLia.OS
                 if (File.Exists("/sys/class/thermal/thermal_zone0/temp"))
                 {
                     // The file holds millidegrees, e.g. 48312 becomes 48.3.
-                    return Math.Round(Convert.ToDouble(NORSAVANCommon.Helpers.Hardware.OS.StartProcess("cat", "/sys/class/thermal/thermal_zone0/temp")) / 1000, 1);
+                    return Math.Round(Convert.ToDouble(BOSCommon.Helpers.Hardware.OS.StartProcess("cat", "/sys/class/thermal/thermal_zone0/temp")) / 1000, 1);
                 }
                 return 0.0;
             }

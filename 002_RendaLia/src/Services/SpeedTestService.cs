@@ -1,4 +1,4 @@
-using NORSAVANCommon.Interfaces;
+using BOSCommon.Interfaces;
 using System;
 using System.Threading;
 using System.Threading.Tasks;

@@ -9,6 +9,7 @@ using RendaLia.Database.Logs.Tables;
 
 using Timer = System.Timers.Timer;
 using Monitor = RendaLia.Database.Logs.Tables.Monitor;
+using Debug = RendaLia.Database.Logs.Tables.Debug;
 
 namespace RendaLia.Database.Logs
 {

@@ -7,6 +7,8 @@ using BOSCommon;
 
 namespace RendaLia.Helpers.Updates;
 
+using OS = BOSCommon.Helpers.Hardware.OS;
+
 /// <summary>
 /// Restores the previous installation on a downgrade. The backup is made when going from 4.11 to 4.12, and the
 /// downgrade reverses it by putting the backed-up 4.11 directories back in place.

@@ -8,6 +8,8 @@ using Microsoft.Win32;
 
 namespace RendaLia.Helpers.Updates;
 
+using OS = BOSCommon.Helpers.Hardware.OS;
+
 /// <summary>
 /// Migrations from the 4.11 release that must run on the first startup of 4.12, before anything else touches
 /// the application data directory.

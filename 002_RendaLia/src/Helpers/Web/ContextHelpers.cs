@@ -32,12 +32,12 @@ public static class ContextHelpers
                 // An unparsable forwarded value falls through to the connection address rather
                 // than failing.
                 if (IPAddress.TryParse(ip, out var parsed))
-                    return parsed.MapToIPv4();
+                    return parsed.IsIPv4MappedToIPv6 ? parsed.MapToIPv4() : parsed;
             }
         }
 
         // 2) Fallback to what Kestrel actually sees
-        return proxyIp?.MapToIPv4();
+        return proxyIp != null && proxyIp.IsIPv4MappedToIPv6 ? proxyIp.MapToIPv4() : proxyIp;
     }
 
     // https://stackoverflow.com/questions/26134128/http-request-log-information/31735173#31735173

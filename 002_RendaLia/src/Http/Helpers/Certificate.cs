@@ -16,6 +16,7 @@ using Org.BouncyCastle.X509;
 using Org.BouncyCastle.X509.Extension;
 
 namespace RendaLia.Http.Helpers {
+    using OS = BOSCommon.Helpers.Hardware.OS;
 	public static class Certificate {
 		static string Pass = "password";
 
@@ -78,7 +79,7 @@ namespace RendaLia.Http.Helpers {
 			Org.BouncyCastle.X509.X509Certificate certificate = gen.Generate(signatureFactory);
 
 			// Generating the PFX file
-			var pkcs12Store = new Pkcs12Store();
+			var pkcs12Store = new Pkcs12StoreBuilder().Build();
 			var certEntry = new X509CertificateEntry(certificate);
 			pkcs12Store.SetCertificateEntry(name, certEntry);
 			// The key uses the same alias as the certificate, with a one-certificate chain.

@@ -1,10 +1,10 @@
-using NORSAVANCommon.Helpers.Hardware;
-using NORSAVANCommon.Helpers;
-using NORSAVANCommon.Log.Common;
+using BOSCommon.Helpers.Hardware;
+using BOSCommon.Helpers;
+using BOSCommon.Log.Common;
 
 namespace RendaLia.OS.Systemd;
 
-using OS = NORSAVANCommon.Helpers.Hardware.OS;
+using OS = BOSCommon.Helpers.Hardware.OS;
 
 // Installs the systemd services that keep norsaVan Server running independently of a
 // login session.
@@ -19,8 +19,8 @@ public static class Systemd
 
             Console.WriteLine("Reloading and enabling services...");
             OS.StartProcessSync("systemctl", "daemon-reload");
-            OS.StartProcessSync("systemctl", "enable norsavan");
-            OS.StartProcessSync("systemctl", "enable norsavan-server-monitor");
+            OS.StartProcessSync("systemctl", "enable bos");
+            OS.StartProcessSync("systemctl", "enable bos-server-monitor");
         }
         else
         {
@@ -31,18 +31,18 @@ public static class Systemd
     public static void RestartNorsavanServices()
     {
         Console.WriteLine("(Re)starting norsaVan Server Monitor...");
-        OS.StartProcessSync("systemctl", "restart norsavan-server-monitor");
+        OS.StartProcessSync("systemctl", "restart bos-server-monitor");
 
         Console.WriteLine("(Re)starting norsaVan Server...");
-        OS.StartProcessSync("systemctl", "restart norsavan");
+        OS.StartProcessSync("systemctl", "restart bos");
         Environment.Exit(0);
     }
 
     private static async Task InstallNORSAVANServiceAsync()
     {
-        Console.WriteLine("Creating the norsavan.service");
+        Console.WriteLine("Creating the bos.service");
 
-        StreamWriter norsavanWriter = new("/etc/systemd/system/norsavan.service");
+        StreamWriter norsavanWriter = new("/etc/systemd/system/bos.service");
         await using (norsavanWriter)
         {
             string unit = "\n[Unit]\nDescription=norsaVan Service\n\n[Service]\nType=notify\nExecStart=/opt/RendaLia/RendaLia\nRestart=always\nRestartSec=30\n\n[Install]\nWantedBy=multi-user.target\n";
@@ -52,21 +52,21 @@ public static class Systemd
 
     public static async Task<bool> InstallServerMonitorServiceAsync()
     {
-        Console.WriteLine("Creating the norsavan-server-monitor.service");
+        Console.WriteLine("Creating the bos-server-monitor.service");
 
-        string scriptPath = Path.Combine(AppContext.BaseDirectory, "Helpers", "Scripts", "norsavan-server-monitor.sh");
+        string scriptPath = Path.Combine(AppContext.BaseDirectory, "Helpers", "Scripts", "bos-server-monitor.sh");
         string monitorPath = Path.Combine("/", "opt", Path.GetFileName(scriptPath));
         bool scriptChanged = await ReplaceIfChangedAsync(monitorPath, await File.ReadAllTextAsync(scriptPath));
 
         string unit = ServerMonitorUnit(Instance.GlobalVariables.InformationalVersion);
-        bool unitChanged = await ReplaceIfChangedAsync("/etc/systemd/system/norsavan-server-monitor.service", unit);
+        bool unitChanged = await ReplaceIfChangedAsync("/etc/systemd/system/bos-server-monitor.service", unit);
         return scriptChanged || unitChanged;
     }
 
     // The monitor script receives the installed release through its environment.
     public static string ServerMonitorUnit(NuGet.Versioning.SemanticVersion serverVersion)
     {
-        return $"\n[Unit]\nDescription=norsaVan Server Monitor Service\n\n[Service]\nEnvironment=NORSAVAN_VERSION={serverVersion.Major}.{serverVersion.Minor}\nExecStart=/bin/bash /opt/norsavan-server-monitor.sh\nRestart=always\nRestartSec=30\n\n[Install]\nWantedBy=multi-user.target\n";
+        return $"\n[Unit]\nDescription=norsaVan Server Monitor Service\n\n[Service]\nEnvironment=NORSAVAN_VERSION={serverVersion.Major}.{serverVersion.Minor}\nExecStart=/bin/bash /opt/bos-server-monitor.sh\nRestart=always\nRestartSec=30\n\n[Install]\nWantedBy=multi-user.target\n";
     }
 
     // Prevent the running service from reading a partially written unit or script

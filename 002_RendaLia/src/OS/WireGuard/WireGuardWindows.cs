@@ -1,13 +1,13 @@
 using System.Runtime.Versioning;
-using NORSAVANCloud.Data;
-using NORSAVANCommon.Helpers;
-using NORSAVANCommon.Helpers.Hardware;
-using NORSAVANCommon.Log.Common;
+using BOSCloud.Data;
+using BOSCommon.Helpers;
+using BOSCommon.Helpers.Hardware;
+using BOSCommon.Log.Common;
 using System.Runtime.InteropServices;
 
 namespace RendaLia.OS.WireGuard;
 
-using OS = NORSAVANCommon.Helpers.Hardware.OS;
+using OS = BOSCommon.Helpers.Hardware.OS;
 
 // Owns the Windows remote access state that norsaVan is allowed to manage.
 [SupportedOSPlatform("windows")]
@@ -85,9 +85,9 @@ internal sealed class WireGuardWindows : IWireGuard
             return;
         }
 
-        LogMessage(MessageType.Informational, "The interactive remote access management service was detected.");
+        LogMessage(MessageType.Information, "The interactive remote access management service was detected.");
         await OS.StartProcessAndReadOutputAsync(GetWireGuardExePathOrThrow(), "/uninstallmanagerservice");
-        LogMessage(MessageType.Informational, "The interactive remote access management service was removed.");
+        LogMessage(MessageType.Information, "The interactive remote access management service was removed.");
     }
 
     private static bool IsManagerServiceInstalled()
@@ -128,7 +128,7 @@ internal sealed class WireGuardWindows : IWireGuard
 
     private static async Task GenerateKeysAsync()
     {
-        LogMessage(MessageType.Informational, "Generating remote access credentials.");
+        LogMessage(MessageType.Information, "Generating remote access credentials.");
 
         string wgExePath = GetWgExePathOrThrow();
         string privateKey = await OS.StartProcessAndReadOutputAsync(wgExePath, "genkey");
@@ -161,7 +161,7 @@ internal sealed class WireGuardWindows : IWireGuard
         {
             // Replacing the file and restarting the service avoids applying
             // changes to an old connection state.
-            LogMessage(MessageType.Informational, "The remote access configuration needs to be updated.");
+            LogMessage(MessageType.Information, "The remote access configuration needs to be updated.");
 
             if (IsTunnelServiceInstalled())
             {
@@ -169,7 +169,7 @@ internal sealed class WireGuardWindows : IWireGuard
                 await UninstallTunnelServiceAsync();
             }
 
-            LogMessage(MessageType.Informational, "Writing the remote access configuration.");
+            LogMessage(MessageType.Information, "Writing the remote access configuration.");
             await File.WriteAllTextAsync(_configPath, requiredConfig);
             await InstallTunnelServiceAsync();
         }
@@ -205,7 +205,7 @@ internal sealed class WireGuardWindows : IWireGuard
         }
         if (logMessage)
         {
-            LogMessage(MessageType.Informational, "Stopping the remote access connection.");
+            LogMessage(MessageType.Information, "Stopping the remote access connection.");
         }
         await OS.StartProcessAndReadOutputAsync("sc.exe", $"stop \"{_tunnelServiceName}\"");
         await WaitForInterfaceStateAsync(false);
@@ -216,7 +216,7 @@ internal sealed class WireGuardWindows : IWireGuard
         string wireGuardExePath = GetWireGuardExePathOrThrow();
         if (logMessage)
         {
-            LogMessage(MessageType.Informational, "Removing the remote access tunnel service.");
+            LogMessage(MessageType.Information, "Removing the remote access tunnel service.");
         }
         await OS.StartProcessAndReadOutputAsync(wireGuardExePath, $"/uninstalltunnelservice {_interfaceName}");
         await WaitForTunnelServiceRemovedAsync();
@@ -225,7 +225,7 @@ internal sealed class WireGuardWindows : IWireGuard
     private static async Task InstallTunnelServiceAsync()
     {
         string wireGuardExePath = GetWireGuardExePathOrThrow();
-        LogMessage(MessageType.Informational, "Installing the remote access tunnel service.");
+        LogMessage(MessageType.Information, "Installing the remote access tunnel service.");
         await OS.StartProcessAndReadOutputAsync(wireGuardExePath, $"/installtunnelservice \"{_configPath}\"");
         await WaitForInterfaceStateAsync(true);
     }

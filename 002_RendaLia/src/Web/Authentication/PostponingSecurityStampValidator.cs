@@ -1,4 +1,4 @@
-using NORSAVANCommon.Interfaces;
+using BOSCommon.Interfaces;
 using Microsoft.AspNetCore.Authentication.Cookies;
 using Microsoft.AspNetCore.Identity;
 using System.Threading.Tasks;

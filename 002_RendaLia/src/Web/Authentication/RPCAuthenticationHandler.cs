@@ -1,5 +1,5 @@
-using NORSAVANCommon.Interfaces;
-using NORSAVANGeneral;
+using BOSCommon.Interfaces;
+using BOSGeneral;
 using Microsoft.AspNetCore.Authentication;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
@@ -7,7 +7,7 @@ using System;
 using System.Security.Claims;
 using System.Text;
 using System.Threading.Tasks;
-using NORSAVANCommon.Log.Data;
+using BOSCommon.Log.Data;
 using RendaLia.Helpers.Web;
 using RendaLia.Web.Services.Blocklist;
 

@@ -12,6 +12,7 @@ using BOSAlexa.Common;
 using BOSCommon.Interfaces;
 using RendaLia.Web.Models;
 using Newtonsoft.Json;
+using JsonException = Newtonsoft.Json.JsonException;
 using BOSCommon.Log.Common;
 using BOSCommon.Helpers;
 using BOSCommon.Log.Data;

@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using NORSAVANCommon.Dtos;
+using BOSCommon.Dtos;
 using RendaLia.Database.Configuration.Nodes;
 using RendaLia.Web.Helpers;
 using Microsoft.AspNetCore.Authorization;

@@ -2,15 +2,16 @@ using System;
 using System.IO;
 using System.Text;
 using System.Threading.Tasks;
-using NORSAVANCommon.Interfaces;
-using NORSAVANCommon.Log.Common;
-using NORSAVANCommon.Log.Data;
-using NORSAVANGoogleSmartHome;
-using NORSAVANGoogleSmartHome.Common;
+using BOSCommon.Interfaces;
+using BOSCommon.Log.Common;
+using BOSCommon.Log.Data;
+using BOSGoogleSmartHome;
+using BOSGoogleSmartHome.Common;
 using RendaLia.Helpers.Data;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Newtonsoft.Json;
+using JsonException = Newtonsoft.Json.JsonException;
 
 namespace RendaLia.Web.Controllers;
 
@@ -101,7 +102,7 @@ public class GoogleHomeController : ControllerBase
     {
         _serverMain.LogDeviceMessage(
             MessageType.Critical,
-            "NORSAVANGoogleSmartHome",
+            "BOSGoogleSmartHome",
             "Google Smart Home",
             "SmartHome request failed. Request body:\r\n" + requestBody,
             exception);

@@ -7,6 +7,7 @@ using System.Runtime.InteropServices;
 using System.Text.Json;
 using BOSCommon.Commands;
 using BOSCommon.Helpers;
+using BOSCommon.Helpers.Hardware;
 
 namespace RendaLia.Web.Helpers;
 
@@ -94,7 +95,7 @@ public static class ConfigurationHelper
     {
         // Hardware, distro and version fields are filled only when the hardware type is known;
         // otherwise they are -1 or an empty string.
-        bool isTopLevelLinuxServer = serverContext.HardwareInfo.HardwareType != HardwareType.Unknown;
+        bool isTopLevelLinuxServer = serverContext.HardwareInfo.HardwareType != HardwareInfo.HardwareTypeEnum.Unknown;
 
         return new ConfigurationMetadataBackupDto
         {

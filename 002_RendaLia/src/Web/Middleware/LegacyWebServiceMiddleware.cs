@@ -18,6 +18,7 @@ using Microsoft.AspNetCore.Http.Features;
 using Microsoft.AspNetCore.Mvc;
 using HttpContext = Microsoft.AspNetCore.Http.HttpContext;
 using BosHttpContext = BOSCommon.Services.Http.HttpContext;
+using AuthorizeAttribute = BOSCommon.Services.Http.Attributes.AuthorizeAttribute;
 
 namespace RendaLia.Web.Middleware;
 

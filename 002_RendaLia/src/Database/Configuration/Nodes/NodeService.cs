@@ -1,15 +1,15 @@
 using Microsoft.EntityFrameworkCore;
-using NORSAVANCommon;
-using NORSAVANCommon.Helpers;
-using NORSAVANCommon.Interfaces;
-using NORSAVANCommon.Node.Common;
-using NORSAVANCommon.Node.SpecialNodes;
+using BOSCommon;
+using BOSCommon.Helpers;
+using BOSCommon.Interfaces;
+using BOSCommon.Node.Common;
+using BOSCommon.Node.SpecialNodes;
 using RendaLia.Database.Configuration.Values;
 using RendaLia.Helpers;
 using System.Linq;
 using System.Text.Json;
-using NORSAVANCommon.Node.Attributes;
-using NORSAVANGeneral;
+using BOSCommon.Node.Attributes;
+using BOSGeneral;
 using NORSAVANTheme.Nodes;
 
 namespace RendaLia.Database.Configuration.Nodes;
@@ -125,7 +125,7 @@ public class NodeService
         if (File.Exists(oldConfigPath))
         {
             var oldConfig =
-                ConfigurationConverterHelper.LoadFromFile(NORSAVANCommon.Helpers.Instance.RendaLiaInstance.Server, oldConfigPath);
+                ConfigurationConverterHelper.LoadFromFile(BOSCommon.Helpers.Instance.RendaLiaInstance.Server, oldConfigPath);
             File.Delete(oldConfigPath);
             return oldConfig;
         }
@@ -448,7 +448,7 @@ public class NodeService
         var generalHost = await AddNodeToDbAsync("General", new General(), buildingHostItems, token);
 
         var userNodeItemHost = await AddNodeToDbAsync("Users", new Users(), generalHost, token);
-        var user = new User() {Privileges = NORSAVANCommon.Data.UserType.Administrator, Username = "User"};
+        var user = new User() {Privileges = BOSCommon.Data.UserType.Administrator, Username = "User"};
         await AddNodeToDbAsync("User", user, userNodeItemHost, token);
 
         await AddNodeToDbAsync("Messaging", new Messaging(), generalHost, token);

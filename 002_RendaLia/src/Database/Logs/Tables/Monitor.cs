@@ -1,7 +1,7 @@
-using NORSAVANCommon.Interfaces;
-using NORSAVANCommon.Log.Common;
-using NORSAVANCommon.Log.Data;
-using NORSAVANCommon.Log.Filters;
+using BOSCommon.Interfaces;
+using BOSCommon.Log.Common;
+using BOSCommon.Log.Data;
+using BOSCommon.Log.Filters;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Caching.Memory;
 using System;

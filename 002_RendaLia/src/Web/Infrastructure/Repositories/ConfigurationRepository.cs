@@ -3,7 +3,6 @@ using RendaLia.Database.Configuration;
 using RendaLia.Database.Configuration.Values;
 using RendaLia.Web.Infrastructure.Repositories.Interfaces;
 using Microsoft.EntityFrameworkCore;
-using RendaLia.Database.Configuration.Devices;
 using RendaLia.Database.Configuration.Nodes;
 using System.Runtime.ExceptionServices;
 using System.Threading;

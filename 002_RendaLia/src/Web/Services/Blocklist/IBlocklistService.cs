@@ -33,7 +33,7 @@ namespace RendaLia.Web.Services.Blocklist
         /// <param name="address">The address to block.</param>
         /// <param name="cancellationToken">Cancels the database request.</param>
         /// <returns>A task that completes after the address has been stored.</returns>
-        Task AddOrUpdateAsync(IPAddress address, CancellationToken cancellationToken);
+        Task AddOrUpdateAsync(IPAddress address, CancellationToken cancellationToken = default);
 
         /// <summary>
         /// Records that a request from a blocked address was observed.
@@ -55,7 +55,7 @@ namespace RendaLia.Web.Services.Blocklist
         /// <param name="ids">The persisted entry ids to delete.</param>
         /// <param name="cancellationToken">Cancels the database request.</param>
         /// <returns>A task that completes after the entries have been deleted.</returns>
-        Task DeleteAsync(IReadOnlyCollection<long> ids, CancellationToken cancellationToken);
+        Task DeleteAsync(IReadOnlyCollection<long> ids, CancellationToken cancellationToken = default);
 
         /// <summary>
         /// Records a failed authentication attempt.
@@ -63,6 +63,6 @@ namespace RendaLia.Web.Services.Blocklist
         /// <param name="ip">The failing remote IP address.</param>
         /// <param name="cancellationToken">Cancels the database write.</param>
         /// <returns><c>true</c> when the attempt resulted in a new block; otherwise, <c>false</c>.</returns>
-        Task<bool> RecordFailedAttemptAsync(IPAddress ip, CancellationToken cancellationToken);
+        Task<bool> RecordFailedAttemptAsync(IPAddress ip, CancellationToken cancellationToken = default);
     }
 }

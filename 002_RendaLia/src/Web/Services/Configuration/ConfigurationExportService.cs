@@ -36,7 +36,7 @@ public class ConfigurationExportService(
     public async Task WriteExportAsync(long hostId, string comment, bool includeValues, Stream outputStream,
         CancellationToken ct = default)
     {
-        OutputHelper.Console("Starting export creation", name: "LOG");
+        OutputHelper.Console("Starting export creation", "LOG");
         // Pending node writes are flushed first so the database reads below see the current
         // in-memory configuration rather than stale rows.
         await nodeWriteService.FlushPendingDataAsync();
@@ -72,7 +72,7 @@ public class ConfigurationExportService(
                 // app data directory.
                 await CopyDirectoryToArchiveAsync(archive, appPaths.DockerDir, appPaths.AppDataDir, "RendaLia", [], ct);
             }
-            OutputHelper.Console("Export creation completed successfully", name: "LOG");
+            OutputHelper.Console("Export creation completed successfully", "LOG");
         }
         finally
         {

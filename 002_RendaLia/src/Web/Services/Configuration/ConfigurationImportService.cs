@@ -182,7 +182,7 @@ namespace RendaLia.Web.Services.Configuration
 
                 await _rendaLia.UploadConfigurationAsync(importData.SourceNode, ct);
 
-                await _extractionService.ExtractFolderAsync(archive, _fileSystem, ZipFileConstants.MediaDir, _appPaths.MediaDir, token: ct);
+                await _extractionService.ExtractFolderAsync(archive, _fileSystem, ZipFileConstants.MediaDir, _appPaths.MediaDir, [], ct);
 
                 // Only database files are copied from the archive's data folder.
                 await _extractionService.ExtractFolderAsync(archive, _fileSystem, ZipFileConstants.DataDir, _appPaths.DataDir, ["*.db*"], ct);
@@ -225,7 +225,7 @@ namespace RendaLia.Web.Services.Configuration
 
             _fileSystem.DeleteDirectory(_appPaths.DockerDir, recursive: true);
 
-            await _extractionService.ExtractFolderAsync(archive, _fileSystem, ZipFileConstants.DockerDir, _appPaths.DockerDir, token: ct);
+            await _extractionService.ExtractFolderAsync(archive, _fileSystem, ZipFileConstants.DockerDir, _appPaths.DockerDir, [], ct);
         }
 
         /// <summary>
@@ -296,7 +296,7 @@ namespace RendaLia.Web.Services.Configuration
 
                 if (isArchive && archive != null)
                 {
-                    await _extractionService.ExtractFolderAsync(archive, _fileSystem, "Building/Media", _appPaths.MediaDir, token: ct);
+                    await _extractionService.ExtractFolderAsync(archive, _fileSystem, "Building/Media", _appPaths.MediaDir, [], ct);
 
                     // Legacy data folders also carry .bin files, which the current format does not
                     // copy.

@@ -147,7 +147,7 @@ namespace RendaLia.Web.Services.Configuration
 
             // Only the archive's "RendaLia" folder is extracted, into the application data
             // directory.
-            await _extractionService.ExtractFolderAsync(archive, _fileSystem, "RendaLia", _appPaths.AppDataDir, token: ct);
+            await _extractionService.ExtractFolderAsync(archive, _fileSystem, "RendaLia", _appPaths.AppDataDir, [], ct);
         }
 
         private async Task TryRollbackAsync(string rollbackBackupPath, Exception originalEx, CancellationToken ct)

@@ -1,4 +1,5 @@
 using Microsoft.AspNetCore.HttpOverrides;
+using IPNetwork = Microsoft.AspNetCore.HttpOverrides.IPNetwork;
 
 namespace RendaLia.Web.Services.TrustedNetworks
 {

@@ -1,7 +1,7 @@
-using NORSAVANCommon;
-using NORSAVANCommon.Node.Common;
-using NORSAVANCommon.Node.Object;
-using NORSAVANGeneral;
+using BOSCommon;
+using BOSCommon.Node.Common;
+using BOSCommon.Node.Object;
+using BOSGeneral;
 using Microsoft.AspNetCore.Identity;
 using System;
 using System.Collections.Generic;
@@ -15,7 +15,7 @@ namespace RendaLia.Web.Authentication
     /// Identity store backed by the users node tree; accounts are only read here, never created,
     /// changed or removed.
     /// </summary>
-    public class NorsavanUserStore: IUserPasswordStore<User>
+    public class BosUserStore: IUserPasswordStore<User>
     {
         public Task<string> GetUserIdAsync(User user, CancellationToken cancellationToken)
         {
@@ -126,7 +126,7 @@ namespace RendaLia.Web.Authentication
         /// </summary>
         private IEnumerable<User> GetUsersFromMemory()
         {
-            var configuration = NORSAVANCommon.Helpers.Instance.RendaLiaInstance.Server.Configuration;
+            var configuration = BOSCommon.Helpers.Instance.RendaLiaInstance.Server.Configuration;
             if(configuration != null)
             {              
                 if(configuration.UsersHost == null)
@@ -136,7 +136,7 @@ namespace RendaLia.Web.Authentication
             }
         
             // Entries whose node object is not a User come through as null.
-            return NORSAVANCommon.Helpers.Instance.RendaLiaInstance.Server.Configuration.UsersHost
+            return BOSCommon.Helpers.Instance.RendaLiaInstance.Server.Configuration.UsersHost
                             .GetChildrenOfType<User>().Select(x => x.NodeObject as User)!;
         }
     }

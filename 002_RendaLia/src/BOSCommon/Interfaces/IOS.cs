@@ -1,0 +1,9 @@
+namespace BOSCommon.Interfaces;
+
+/// <summary>
+/// The operating-system part of the server.
+/// </summary>
+public interface IOS
+{
+    long GetTotalFreeSpace();
+}

@@ -1,0 +1,12 @@
+namespace BOSCommon.Log.Common;
+
+/// <summary>
+/// The severity of a logged message.
+/// </summary>
+public enum MessageType
+{
+    Information,
+    Warning,
+    Error,
+    Critical,
+}
