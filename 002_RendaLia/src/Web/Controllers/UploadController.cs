@@ -88,15 +88,12 @@ public class UploadController : ControllerBase
     [ProducesResponseType(500)]
     public async Task<IActionResult> UploadCompleteAsync(
         [FromBody] CompleteUploadRequest uploadRequest,
-        [FromForm] int chunkIndex,
-        IFormFile chunk,
         CancellationToken ct = default
     ) {
         var fileExt = Path.GetExtension(uploadRequest.FileName);
         // The client's file name is replaced, so only its extension survives. Path.GetExtension
-        // already includes the dot, so "a.bin" gives "..bin", and DateTime.Now follows the current
-        // culture's format.
-        var newFileName = $"Upload_{Guid.NewGuid()}_{DateTime.Now}.{fileExt}";
+        // already includes the dot, and the time is written without separators.
+        var newFileName = $"Upload_{Guid.NewGuid()}_{DateTime.UtcNow:yyyyMMddHHmmss}{fileExt}";
 
         try {
              uploadRequest = uploadRequest with { FileName = newFileName };
