@@ -9,8 +9,11 @@ public abstract class LogDataCommon : DbItemBase
 {
     public DateTime Time { get; set; } = DateTime.Now;
 
+    /// <summary>
+    /// Records <paramref name="time"/> as the last write of this kind of entry (<see cref="LogUpdates"/>).
+    /// </summary>
     public void UpdateLastTime(DateTime time)
     {
-        Time = time;
+        LogUpdates.SetLastTime(GetType(), time);
     }
 }

@@ -1,3 +1,5 @@
+// Text columns may be empty (NULL), as the log searches expect.
+#nullable disable
 using BOSCommon.Log.Common;
 
 namespace BOSCommon.Log.Data;
