@@ -12,3 +12,8 @@ namespace BOSCommon.Units { }
 namespace RendaLia.Web { }
 namespace RendaLia.Database { }
 namespace RendaLia.Web.Views.Components { }
+namespace BOSCommon.Contracts { }
+namespace BOSCommon.Helpers.Logging { }
+namespace BOSCommon.Services.WebRTC { }
+namespace RendaLia.Controllers { }
+namespace RendaLia.Helpers.Discovery { }

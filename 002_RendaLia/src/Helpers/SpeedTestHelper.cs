@@ -217,9 +217,9 @@ public abstract class SpeedTestHelper
             speedTestData.PingMs = Math.Round(rootElement.GetProperty("ping").GetProperty("latency").GetDouble(), 2);
             // speedtest-cli JSON reports bandwidth in bytes/sec; divide by 125000 to get Mbps.
             speedTestData.DownloadSpeedMbps = Math.Round(rootElement.GetProperty("download").GetProperty("bandwidth")
-                .GetInt32() / 125000.0, 2);
+                .GetInt64() / 125000.0, 2);
             speedTestData.UploadSpeedMbps = Math.Round(rootElement.GetProperty("upload").GetProperty("bandwidth")
-                .GetInt32() / 125000.0, 2);
+                .GetInt64() / 125000.0, 2);
         }
     }
 
