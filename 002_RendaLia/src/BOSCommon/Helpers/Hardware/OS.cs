@@ -2,7 +2,8 @@ namespace BOSCommon.Helpers.Hardware;
 
 /// <summary>
 /// Runs the operating system's commands. A command that is missing or fails is reported on the
-/// console and its (possibly empty) output returned, so the caller goes on.
+/// console and its (possibly empty) output returned, so the caller goes on; only
+/// <see cref="StartProcessAndReadOutputAsync"/> throws then, for callers that act on the output.
 /// </summary>
 public static class OS
 {
@@ -25,7 +26,7 @@ public static class OS
         => RunAsync(fileName, arguments, "", null);
 
     public static Task<string> StartProcessAndReadOutputAsync(string fileName, string arguments, string standardInput = null)
-        => RunAsync(fileName, arguments, "", standardInput);
+        => RunAsync(fileName, arguments, "", standardInput, throwOnFailure: true);
 
     /// <summary>
     /// Starts the command and does not wait for it.
@@ -42,7 +43,7 @@ public static class OS
         }
     }
 
-    private static async Task<string> RunAsync(string fileName, string arguments, string workingDirectory, string standardInput)
+    private static async Task<string> RunAsync(string fileName, string arguments, string workingDirectory, string standardInput, bool throwOnFailure = false)
     {
         var startInfo = new ProcessStartInfo(fileName, arguments)
         {
@@ -65,11 +66,16 @@ public static class OS
             await process.WaitForExitAsync();
             if (process.ExitCode != 0)
             {
-                System.Console.WriteLine($"{fileName} {arguments} exited with {process.ExitCode}: {(await error).Trim()}");
+                string message = $"{fileName} {arguments} exited with {process.ExitCode}: {(await error).Trim()}";
+                System.Console.WriteLine(message);
+                if (throwOnFailure)
+                {
+                    throw new InvalidOperationException(message);
+                }
             }
             return (await output).Trim();
         }
-        catch (Exception ex)
+        catch (Exception ex) when (!throwOnFailure)
         {
             System.Console.WriteLine($"{fileName} {arguments}: {ex.Message}");
             return "";
