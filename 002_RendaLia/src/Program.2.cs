@@ -73,6 +73,26 @@ public static class Program
         // Several switches call Environment.Exit, so nothing below runs for --init,
         // --remove-wireguard-configuration or a parse error.
         await HandleArgumentsAsync(arguments);
+        await BuildWebAppAsync(arguments);
+
+        // A non-interactive Windows process is run by the service control manager; everywhere else
+        // the host runs in the console.
+        if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows) && !Environment.UserInteractive)
+        {
+            ServiceBase.Run(new BOSService(WebApp));
+        }
+        else
+        {
+            await WebApp.RunAsync();
+        }
+    }
+
+    /// <summary>
+    /// Builds <see cref="WebApp"/> as Main starts it, after the switches; the 001 service wrapper
+    /// starts the same host through <see cref="RendaLiaMain.Load"/>.
+    /// </summary>
+    public static async Task BuildWebAppAsync(string[] arguments)
+    {
 
         // Snapshot whether an existing 4.11.x installation (with its configuration
         // on the old path) is present.
@@ -374,16 +394,6 @@ public static class Program
 
         WebApp.MapHealthChecks(HealthCheckUri);
 
-        // A non-interactive Windows process is run by the service control manager; everywhere else
-        // the host runs in the console.
-        if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows) && !Environment.UserInteractive)
-        {
-            ServiceBase.Run(new BOSService(WebApp));
-        }
-        else
-        {
-            await WebApp.RunAsync();
-        }
     }
 
     public static void SetSystemCulture()
