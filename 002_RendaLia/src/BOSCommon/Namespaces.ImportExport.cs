@@ -1,7 +1,6 @@
 // Namespaces imported by the uploads, import/export and backup files that supply nothing they use.
 namespace BOSCommon.Common { }
 namespace BOSCommon.Dtos { }
-namespace BOSCommon.Encoding { }
 namespace BOSCommon.Object.Namespace { }
 namespace BOSCommon.Stores.Data { }
 namespace BOSCommon.Stores.Helpers { }

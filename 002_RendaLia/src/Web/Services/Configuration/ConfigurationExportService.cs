@@ -3,7 +3,6 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using BOSCommon;
 using BOSCommon.Dtos;
-using BOSCommon.Encoding;
 using BOSCommon.Helpers.Namespace;
 using BOSCommon.Interfaces;
 using RendaLia.Database;
