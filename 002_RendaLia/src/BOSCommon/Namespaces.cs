@@ -12,3 +12,6 @@ namespace BOSCommon.Units { }
 namespace RendaLia.Web { }
 namespace RendaLia.Database { }
 namespace RendaLia.Web.Views.Components { }
+namespace BOSCommon.Node.SpecialNodes { }
+namespace BOSCommon.Object.Namespace { }
+namespace BOSCommon.Commands { }

@@ -1,3 +1,5 @@
+using BOSCommon.Node.Common;
+
 namespace BOSCommon.Helpers.Serialization;
 
 /// <summary>
@@ -18,7 +20,13 @@ public static class BosSerializer
     public static IEnumerable<JsonConverter> DefaultConverters { get; } = new List<JsonConverter>
     {
         new IPAddressConverter(),
+        new NodeObjectConverterFactory(),
     };
+
+    /// <summary>
+    /// The property naming the type of a node object in its JSON.
+    /// </summary>
+    public const string TypeProperty = "$type";
 
     public static JsonSerializerOptions Options { get; } = CreateOptions();
 
@@ -63,5 +71,56 @@ public static class BosSerializer
 
         public override void Write(Utf8JsonWriter writer, IPAddress value, JsonSerializerOptions options)
             => writer.WriteStringValue(value.ToString());
+    }
+
+    /// <summary>
+    /// Writes node objects with their type name first in "$type" and reads them back as that type.
+    /// A "$type" that names no available type (or one of another kind) reads as null.
+    /// </summary>
+    private sealed class NodeObjectConverterFactory : JsonConverterFactory
+    {
+        private static readonly ConditionalWeakTable<JsonSerializerOptions, JsonSerializerOptions> PlainOptions = new();
+
+        public override bool CanConvert(Type typeToConvert) => typeof(NodeBase).IsAssignableFrom(typeToConvert);
+
+        public override JsonConverter CreateConverter(Type typeToConvert, JsonSerializerOptions options) =>
+            (JsonConverter)Activator.CreateInstance(typeof(NodeObjectConverter<>).MakeGenericType(typeToConvert))!;
+
+        /// <summary>
+        /// The same options without this factory, for the object's own members.
+        /// </summary>
+        private static JsonSerializerOptions Plain(JsonSerializerOptions options) => PlainOptions.GetValue(options, o =>
+        {
+            var plain = new JsonSerializerOptions(o);
+            foreach (var factory in plain.Converters.OfType<NodeObjectConverterFactory>().ToList()) plain.Converters.Remove(factory);
+            return plain;
+        });
+
+        private sealed class NodeObjectConverter<T> : JsonConverter<T> where T : NodeBase
+        {
+            public override T Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options)
+            {
+                using var document = JsonDocument.ParseValue(ref reader);
+                var root = document.RootElement;
+                if (root.ValueKind == JsonValueKind.Null) return null;
+                if (root.ValueKind != JsonValueKind.Object || !root.TryGetProperty(TypeProperty, out var typeName) || typeName.ValueKind != JsonValueKind.String)
+                {
+                    throw new JsonException($"A node object needs a \"{TypeProperty}\" name.");
+                }
+
+                var type = Reflector.ResolveTypeString(typeName.GetString());
+                if (type == null || !typeToConvert.IsAssignableFrom(type) || type.IsAbstract) return null;
+                return (T)root.Deserialize(type, Plain(options));
+            }
+
+            public override void Write(Utf8JsonWriter writer, T value, JsonSerializerOptions options)
+            {
+                using var document = JsonSerializer.SerializeToDocument(value, value.GetType(), Plain(options));
+                writer.WriteStartObject();
+                writer.WriteString(TypeProperty, Reflector.GetTypeString(value.GetType()));
+                foreach (var property in document.RootElement.EnumerateObject()) property.WriteTo(writer);
+                writer.WriteEndObject();
+            }
+        }
     }
 }

@@ -11,5 +11,6 @@ namespace RendaLia.Database.Configuration.Values
         public long Id { get; set; }
         public required IPAddress Address { get; set; }
         public DateTime LastBlockedUtc { get; set; }
+        public long Version { get; set; }
     }
 }
