@@ -10,9 +10,6 @@ using RendaLia.Database.Logs;
 
 namespace RendaLia.Tests;
 
-[CollectionDefinition("Server")]
-public class ServerCollection { }
-
 [Collection("Server")]
 public class LogTests : IDisposable
 {

@@ -17,3 +17,6 @@ namespace BOSCommon.Helpers.Logging { }
 namespace BOSCommon.Services.WebRTC { }
 namespace RendaLia.Controllers { }
 namespace RendaLia.Helpers.Discovery { }
+namespace BOSCommon.Node.SpecialNodes { }
+namespace BOSCommon.Object.Namespace { }
+namespace BOSCommon.Commands { }
