@@ -7,9 +7,17 @@ using RendaLia.Web.Infrastructure.FileSystem.Interfaces;
 using RendaLia.Web.Infrastructure.Uploads;
 using RendaLia.Web.Infrastructure.Uploads.Internal;
 using RendaLia.Web.Services.Operations;
+using BOSCommon.Helpers.Instance;
+using BOSCommon.Extensions;
+using BOSCommon.Node.Common;
+using BOSGeneral;
+using Microsoft.AspNetCore.Mvc;
+using RendaLia.Web.Controllers;
+using RendaLia.Web.Infrastructure.Archives;
 
 namespace RendaLia.Tests;
 
+[Collection("Server")]
 public sealed class ImportExportTests : IDisposable
 {
     private sealed class TempPaths(string root) : IAppPaths
@@ -97,5 +105,37 @@ public sealed class ImportExportTests : IDisposable
         Assert.Equal(result, file);
         Assert.True(deleteWhenSent);
         Assert.False(registry.TryTakeResultFile(id, out _, out _));
+    }
+
+    [Fact]
+    public async Task CompleteAndUploadDatafileAssembleChunkedUploads()
+    {
+        var root = new NodeHost { Name = "Building", NodeObject = new Building() };
+        var general = new NodeHost { Name = "General", Parent = root, NodeObject = new General(), Guid = Guid.NewGuid() };
+        root.Nodes.Add(general);
+        var server = new TestServer(_paths.AppDataDir) { Configuration = root };
+        RendaLiaInstance.Server = server;
+        var controller = new UploadController(_storage, server, NullLogger<UploadController>.Instance);
+
+        Assert.IsType<OkResult>(await controller.UploadCompleteAsync(new CompleteUploadRequest(await UploadChunksAsync("P", "K"), 2, "my.ccbackup")));
+        Assert.Equal("PK", File.ReadAllText(Assert.Single(Directory.GetFiles(_paths.UploadDir, "Upload_*.ccbackup"))));
+
+        var id = await UploadChunksAsync("da", "ta");
+        Assert.IsType<OkResult>(await controller.UploadDataFileAsync(new UploadDataFileRequest(id, 2, null, "general", "notes.txt")));
+        Assert.Equal("data", File.ReadAllText(Path.Combine(_paths.DataDir, general.Guid.ToString(), "notes.txt")));
+        Assert.Empty(Directory.GetFiles(_paths.UploadDir, "DataFile_*"));
+    }
+
+    [Fact]
+    public void ValidatorAcceptsBackupImportAndLegacyKindsByExtension()
+    {
+        var validator = new ConfigurationFileValidator();
+        Assert.True(validator.IsValidBackupFileExtention("b.CCBACKUP"));
+        Assert.False(validator.IsValidBackupFileExtention("e.ccexport"));
+        Assert.True(validator.IsValidImportFileExtention("e.ccexport"));
+        Assert.True(validator.IsValidLegacyFileExtention("old.backup"));
+        Assert.False(validator.IsValidImportFileExtention("old.backup"));
+        Assert.True("old.backup".IsLegacyBackup());
+        Assert.False("Configuration.bin".IsLegacyBackup());
     }
 }
