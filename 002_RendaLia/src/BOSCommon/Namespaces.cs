@@ -20,3 +20,9 @@ namespace RendaLia.Helpers.Discovery { }
 namespace BOSCommon.Node.SpecialNodes { }
 namespace BOSCommon.Object.Namespace { }
 namespace BOSCommon.Commands { }
+namespace BOSCommon.Common { }
+namespace BOSCommon.Stores.Data { }
+namespace BOSCommon.Stores.Helpers { }
+namespace RendaLia.Commands.Backup { }
+namespace RendaLia.Database.Histories { }
+namespace RendaLia.Web.Infrastructure.Backup { }
