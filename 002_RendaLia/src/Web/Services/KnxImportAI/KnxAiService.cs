@@ -23,10 +23,11 @@ public class KnxAiService : IKnxAiService
     {
         // The cloud gets each object once, under its position in this list.
         var objects = request.Objects.Where(o => !string.IsNullOrWhiteSpace(o?.Address))
-            .GroupBy(o => o.Address.Trim(), StringComparer.Ordinal).Select(g => g.First()).ToList();
+            .GroupBy(o => o.Address.Trim(), StringComparer.Ordinal)
+            .Select(g => new KnxImportDto { Address = g.Key, Name = g.First().Name, Path = g.First().Path, Dpt = g.First().Dpt }).ToList();
         var templates = (request.Templates ?? new()).ToDictionary(t => t.Key, t => (IReadOnlyList<string>)(t.Value ?? new()));
         var maps = new KnxCloudResponseMaps(
-            objects.Select((o, i) => (i, o)).ToDictionary(x => x.i, x => (x.o.Address.Trim(), DeriveCategory(x.o.Dpt))),
+            objects.Select((o, i) => (i, o)).ToDictionary(x => x.i, x => (x.o.Address, DeriveCategory(x.o.Dpt))),
             templates);
 
         var compact = new
@@ -34,7 +35,7 @@ public class KnxAiService : IKnxAiService
             objects = objects.Select((o, i) => new
             {
                 i,
-                a = o.Address.Trim(),
+                a = o.Address,
                 n = o.Name ?? "",
                 p = o.Path ?? "",
                 d = o.Dpt ?? "Undefined",
