@@ -1,13 +1,27 @@
 using System.Net;
+using System.Runtime.InteropServices;
+using BOSCommon.Data;
 using BOSCommon.Dtos;
+using BOSCommon.Helpers.Hardware;
+using BOSCommon.Helpers.Instance;
+using BOSCommon.Interfaces;
+using BOSCommon.Log.Common;
+using BOSCommon.Log.Data;
+using BOSCommon.Node.Common;
+using BOSGeneral;
 using CloudStandIn;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.HttpOverrides;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Logging.Abstractions;
+using Microsoft.Extensions.Options;
 using RendaLia.Cloud;
+using RendaLia.Helpers;
+using RendaLia.Helpers.Updates;
 using RendaLia.OS.WireGuard;
 using RendaLia.Web.Controllers;
 using RendaLia.Web.Services.KnxImportAI;
+using RendaLia.Web.Services.TrustedNetworks;
 
 namespace RendaLia.Tests;
 
@@ -22,13 +36,16 @@ public sealed class CloudStandInFixture : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
-        string version = BOSCommon.Helpers.Instance.GlobalVariables.GetBosBuildVersionString();
+        string version = GlobalVariables.GetBosBuildVersionString();
+        string rid = $"{(OperatingSystem.IsLinux() ? "linux" : "win")}-{RuntimeInformation.ProcessArchitecture.ToString().ToLowerInvariant()}";
         string data = Path.Combine(_dir, "builds.json");
-        // This build has a client installer and no config installer.
+        // This build has a client installer and no config installer, and one pull-request build on top of it.
         await File.WriteAllTextAsync(data, $$"""
-            { "builds": [ { "version": "{{version}}", "channel": "release", "packages": { "linux-x64": "https://downloads.example/p.tar.gz" },
+            { "builds": [ { "version": "{{version}}", "channel": "release", "packages": { "{{rid}}": "https://downloads.example/{{version}}/p.tar.gz" },
                             "clientInstaller": "https://downloads.example/{{version}}/BOSClientSetup.msi" } ],
-              "pullRequests": [], "wireGuardWindows": {}, "hardware": {} }
+              "pullRequests": [ { "number": 7, "title": "Fix", "baseVersion": "{{version}}", "version": "{{version}}-pr.7",
+                                  "packages": { "{{rid}}": "https://downloads.example/pr7/p.tar.gz" } } ],
+              "wireGuardWindows": {}, "hardware": {} }
             """);
         _app = CloudApp.Create(["--urls", "http://127.0.0.1:0", "--Data", data, "--Outbox", Path.Combine(_dir, "outbox")]);
         await _app.StartAsync();
@@ -44,8 +61,50 @@ public sealed class CloudStandInFixture : IAsyncLifetime
     }
 }
 
+/// <summary>
+/// A server whose cloud is the stand-in, unlicensed, with a Building as its configuration; it records reverts and debug logs.
+/// </summary>
+public sealed class CloudServer(string appDataDir) : IServer
+{
+    public List<string> Reverts { get; } = new();
+    public List<DebugLog> DebugLogs { get; } = new();
+    public NodeHost Configuration { get; } = new() { NodeObject = new Building() };
+    public ICloud Cloud { get; } = new CloudClient();
+    public License2 License => RendaLiaMain.ServerLicense.License;
+    public License2 GetLicense() => License;
+    public Task RevertToVersionAsync(string version, CancellationToken ct) { Reverts.Add(version); return Task.CompletedTask; }
+    public void LogDebugMessage(DebugLog log) => DebugLogs.Add(log);
+    public string GetAppDataDir() => appDataDir;
+    public string GetServerDir() => appDataDir;
+    public void Console(string text) { }
+    public void Debug(string text) { }
+    public bool ConfigurationLoading => false;
+    public HardwareInfo HardwareInfo { get; } = new();
+    public IOS OS => throw new NotSupportedException();
+    public Task StartedTask => Task.CompletedTask;
+    public bool IsAutoSpeedTestEnabled => false;
+    public event Action<bool> OnAutoSpeedTestChanged { add { } remove { } }
+    public void LogDeviceMessage(MessageType type, string source, string device, string message, Exception ex = null) { }
+    public void LogConfigMessage(AdminLogSourceType type, string user, string message) { }
+    public Task StopAsync() => throw new NotSupportedException();
+    public Task StopConfigurationAsync() => throw new NotSupportedException();
+    public Task StartConfigurationAsync() => throw new NotSupportedException();
+    public Task ClearConfigurationDirectoryAsync(CancellationToken ct) => throw new NotSupportedException();
+    public Task UploadConfigurationAsync(NodeHost configuration, CancellationToken ct) => throw new NotSupportedException();
+    public Task CleanUpServerDirectoryForRestoreAsync(CancellationToken ct) => throw new NotSupportedException();
+    public Task SpeedTestAsync() => throw new NotSupportedException();
+}
+
+[Collection("Server")]
 public class CloudTests : IClassFixture<CloudStandInFixture>
 {
+    private readonly CloudServer _server = new(Path.GetTempPath());
+
+    public CloudTests(CloudStandInFixture fixture)
+    {
+        RendaLiaInstance.Server = _server;
+    }
+
     private static KnxImportDto Knx(string address, string name, string dpt, string path = "House/Kitchen")
         => new() { Address = address, Name = name, Dpt = dpt, Path = path };
 
@@ -57,6 +116,77 @@ public class CloudTests : IClassFixture<CloudStandInFixture>
         var client = Assert.IsType<OkObjectResult>(await controller.GetClientInstallerUrlAsync());
         Assert.EndsWith("/BOSClientSetup.msi", (string)client.Value);
         Assert.IsType<NotFoundObjectResult>(await controller.GetConfigInstallerUrlAsync());
+    }
+
+    [Fact]
+    public async Task PullRequestBuildsComeFromTheCloudAnd500WhenItIsDown()
+    {
+        var builds = Assert.IsType<OkObjectResult>(await new UpdatesController(_server).GetPullRequestBuildsAsync());
+        Assert.EndsWith("-pr.7", Assert.Single((List<UpdateData>)builds.Value).Version);
+
+        string url = Environment.GetEnvironmentVariable("BOS_CLOUD_URL");
+        Environment.SetEnvironmentVariable("BOS_CLOUD_URL", "http://127.0.0.1:1/");
+        var controller = new UpdatesController(_server);
+        Environment.SetEnvironmentVariable("BOS_CLOUD_URL", url);
+
+        Assert.Equal(500, Assert.IsType<ObjectResult>(await controller.GetPullRequestBuildsAsync()).StatusCode);
+        Assert.Single(_server.DebugLogs);
+    }
+
+    [Fact]
+    public async Task UpdatesHandlerHandsTheCloudsUpdateToTheBuilding()
+    {
+        var handler = new UpdatesHandler();
+        await handler.StartAsync();
+        handler.Stop();
+
+        var building = (Building)_server.Configuration.NodeObject;
+        Assert.Equal(GlobalVariables.GetBosBuildVersionString(), building.UpdateVersion);
+        Assert.EndsWith("/p.tar.gz", building.UpdateUrl);
+    }
+
+    [Fact]
+    public void RevertVersionIsTheHighest411InstallationOrNull()
+    {
+        var controller = new UpdatesController(_server);
+        Assert.Null(Assert.IsType<JsonResult>(controller.GetRevertVersion()).Value);
+
+        string[] dirs = ["/opt/RendaLia-4.11.9", "/opt/RendaLia-4.11.10", "/opt/RendaLia-4.12.0-old"];
+        try
+        {
+            foreach (string dir in dirs) Directory.CreateDirectory(dir);
+            Assert.Equal("4.11.10", Assert.IsType<JsonResult>(controller.GetRevertVersion()).Value);
+        }
+        finally
+        {
+            foreach (string dir in dirs) Directory.Delete(dir);
+        }
+    }
+
+    [Fact]
+    public async Task RevertNeedsAVersionAndHandsItToTheServer()
+    {
+        var controller = new UpdatesController(_server);
+
+        Assert.IsType<BadRequestObjectResult>(await controller.RevertAsync("", default));
+        Assert.IsType<OkResult>(await controller.RevertAsync("4.11.10", default));
+        Assert.Equal(["4.11.10"], _server.Reverts);
+    }
+
+    [Fact]
+    public async Task RemoteAccessStaysOffWithoutALicence()
+    {
+        var options = Options.Create(new ForwardedHeadersOptions());
+        var service = new WireGuardService(new HardwareInfo(), new TrustedNetworkService(options));
+
+        await service.StartAsync(default);
+        await Task.Delay(500);
+
+        // Still waiting for a licence: nothing installed, the peer network not trusted, not connected.
+        Assert.False(service.ExecuteTask.IsCompleted);
+        Assert.DoesNotContain(options.Value.KnownNetworks, n => n.Prefix.Equals(IPAddress.Parse("100.80.0.1")));
+        Assert.False(service.IsConnected);
+        await service.StopAsync(default);
     }
 
     [Fact]

@@ -17,4 +17,31 @@ public class Building : NodeBase
     /// </summary>
     [NodeValue]
     public long LastSeenBlocklistId { get; set; }
+
+    /// <summary>
+    /// The version and package address of the update the cloud offers; empty while it offers none.
+    /// </summary>
+    [NodeValue(false), JsonIgnore]
+    public string UpdateVersion { get; set; } = "";
+
+    [NodeValue(false), JsonIgnore]
+    public string UpdateUrl { get; set; } = "";
+
+    /// <summary>
+    /// Takes the update the cloud offers (UpdatesHandler asks every 15 minutes) and reports the values that changed.
+    /// </summary>
+    public void UpdateUpdateData(UpdateData updateData)
+    {
+        string version = updateData?.Version ?? "", url = updateData?.Url ?? "";
+        if (version != UpdateVersion)
+        {
+            UpdateVersion = version;
+            OnNodeValueChanged(nameof(UpdateVersion), version);
+        }
+        if (url != UpdateUrl)
+        {
+            UpdateUrl = url;
+            OnNodeValueChanged(nameof(UpdateUrl), url);
+        }
+    }
 }
