@@ -92,7 +92,7 @@ namespace RendaLia.Web.Controllers
             /// When non-empty, the outer ObjectName, ValueName and Value are ignored and each entry
             /// is applied in order instead.
             /// </summary>
-            public SetValueRequest[] Parameters { get; set; }
+            public SetValueRequest[]? Parameters { get; set; }
         }
         [HttpPost("SetValue")]
         [Authorize(AuthenticationSchemes = "RPCAuthentication")]
@@ -191,13 +191,13 @@ namespace RendaLia.Web.Controllers
 
             public required string FunctionName { get; set; }
 
-            public string[] Value { get; set; }
+            public string[]? Value { get; set; }
 
             /// <summary>
             /// Same batch rule as SetValueRequest: a non-empty list replaces the outer request and
             /// stops at the first entry that throws.
             /// </summary>
-            public CallFunctionRequest[] Parameters { get; set; }
+            public CallFunctionRequest[]? Parameters { get; set; }
         }
 
         [HttpPost("CallFunction")]

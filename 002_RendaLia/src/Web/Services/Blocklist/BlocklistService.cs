@@ -13,6 +13,7 @@ using RendaLia.Database.Configuration.Values;
 using ComponentsCommon.Database.Extensions;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Storage;
+using PendingLastBlockedUpdate = RendaLia.Web.Services.Blocklist.BlocklistEntry;
 
 namespace RendaLia.Web.Services.Blocklist
 {
@@ -384,11 +385,6 @@ namespace RendaLia.Web.Services.Blocklist
                 ? address.MapToIPv4()
                 : address;
         }
-
-        private readonly record struct PendingLastBlockedUpdate(
-            long Id,
-            IPAddress Address,
-            DateTime LastBlockedUtc);
 
         /// <summary>
         /// Throws if the configuration node is not yet loaded or is not a Building.

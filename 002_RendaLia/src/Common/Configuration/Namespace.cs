@@ -1,0 +1,2 @@
+// A namespace BlocklistService imports but takes nothing from.
+namespace RendaLia.Common.Configuration { }
