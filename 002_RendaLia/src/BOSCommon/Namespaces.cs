@@ -1,4 +1,4 @@
-// Namespaces of the shared library that the program imports but takes nothing from.
+// Namespaces of the shared library and the program that files import but take nothing from.
 namespace BOSCommon { }
 namespace BOSCommon.Logging { }
 namespace BOSCommon.Constants { }
@@ -26,3 +26,8 @@ namespace BOSCommon.Stores.Helpers { }
 namespace RendaLia.Commands.Backup { }
 namespace RendaLia.Database.Histories { }
 namespace RendaLia.Web.Infrastructure.Backup { }
+namespace BOSCommon.Log.Helpers { }
+namespace BOSCloud { }
+namespace BOSCloud.Interfaces { }
+namespace ComponentsCommon.Database.Extensions { }
+namespace RendaLia.Common.Configuration { }

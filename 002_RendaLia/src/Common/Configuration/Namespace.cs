@@ -1,2 +1,0 @@
-// A namespace BlocklistService imports but takes nothing from.
-namespace RendaLia.Common.Configuration { }
