@@ -52,13 +52,15 @@ using static RendaLia.OS.WireGuard.WireGuardWindows;
 
 namespace RendaLia;
 
-public static partial class Program
+public static class Program
 {
     public static int HttpPort;
     public static int HttpsPort;
     public static System.Security.Cryptography.X509Certificates.X509Certificate2 ServerCertificate;
     public static Microsoft.AspNetCore.Builder.WebApplication WebApp;
 
+    public const string BOS = "BOS";
+    public const string ApplicationName = "RendaLia";
     public const string HealthCheckUri = "/api/health";
 
     /// <summary>
@@ -391,7 +393,6 @@ public static partial class Program
         WebApp.MapControllers();
 
         WebApp.MapHealthChecks(HealthCheckUri);
-
     }
 
     public static void SetSystemCulture()
@@ -402,6 +403,24 @@ public static partial class Program
         CultureInfo.DefaultThreadCurrentCulture = CultureInfo.InvariantCulture;
     }
 
+    private static readonly string _appDataRoot = OperatingSystem.IsLinux()
+        ? "/etc/BOS"
+        : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "BOS");
+
+    public static string ServerDir => Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
+    private static string InstanceFolderName => ApplicationName;
+    public static string AppDataDir => Path.Combine(_appDataRoot, InstanceFolderName);
+    public static string LocalDir => Path.Combine(AppDataDir, "Local");
+    public static string TempDir => Path.Combine(AppDataDir, "Temp");
+    public static string SystemTempDir => Path.Combine(System.IO.Path.GetTempPath(), BOS, InstanceFolderName);
+    private static readonly string _backupsDir = OperatingSystem.IsLinux()
+        ? "/var/lib/renrilia/backups"
+        : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "renrilia", "backups");
+    public static string BackupsDir => _backupsDir;
+    public static string BuildingDir => Path.Combine(AppDataDir, "Building");
+    public static string DataDir => Path.Combine(BuildingDir, "Data");
+    public static string MediaDir => Path.Combine(BuildingDir, "Media");
+    public static string DockerDir => Path.Combine(AppDataDir, "Docker");
     private static string ConnectionString =>
         $"Data Source={Path.Combine(BuildingDir, ConfigurationContext.FileName)}";
     #region Arguments
