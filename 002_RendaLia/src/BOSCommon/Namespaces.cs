@@ -26,3 +26,5 @@ namespace BOSCommon.Stores.Helpers { }
 namespace RendaLia.Commands.Backup { }
 namespace RendaLia.Database.Histories { }
 namespace RendaLia.Web.Infrastructure.Backup { }
+namespace RendaLia.Web.Models { }
+namespace BOSCommon.Log.Interfaces { }
