@@ -31,3 +31,5 @@ namespace BOSCloud { }
 namespace BOSCloud.Interfaces { }
 namespace ComponentsCommon.Database.Extensions { }
 namespace RendaLia.Common.Configuration { }
+namespace RendaLia.Web.Models { }
+namespace BOSCommon.Log.Interfaces { }
