@@ -177,6 +177,11 @@ public class RendaLiaMain : IServer, IServerContext, IHostedService
         await _nodeService.InitConfigurationAsync(this, Configuration);
         _valueService.StartWriter();
         _nodeObjectWriteService.StartWriter();
+        // A node value that reports a change from now on is queued for the value writer.
+        foreach (var host in Configuration.GetNodeWithDescendants().Where(x => x.NodeObject != null))
+        {
+            host.NodeObject.NodeValueChanged += (_, name, _) => _valueService.WriteValue(host, name);
+        }
     }
 
     /// <summary>

@@ -16,7 +16,17 @@ public class Building : NodeBase
     /// The highest blocklist id an administrator has seen.
     /// </summary>
     [NodeValue]
-    public long LastSeenBlocklistId { get; set; }
+    public long LastSeenBlocklistId
+    {
+        get => _lastSeenBlocklistId;
+        set
+        {
+            _lastSeenBlocklistId = value;
+            OnNodeValueChanged(nameof(LastSeenBlocklistId), value);
+        }
+    }
+
+    private long _lastSeenBlocklistId;
 
     /// <summary>
     /// The version and package address of the update the cloud offers; empty while it offers none.
