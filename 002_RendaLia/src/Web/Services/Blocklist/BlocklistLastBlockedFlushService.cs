@@ -29,8 +29,15 @@ namespace RendaLia.Web.Services.Blocklist
             catch (OperationCanceledException) when (stoppingToken.IsCancellationRequested)
             {
             }
+        }
 
-            // Times queued since the last tick are written once more as the host stops.
+        /// <summary>
+        /// Times queued since the last tick are written once more as the host stops, also when the
+        /// loop above never got to run.
+        /// </summary>
+        public override async Task StopAsync(CancellationToken cancellationToken)
+        {
+            await base.StopAsync(cancellationToken);
             await FlushAsync(CancellationToken.None);
         }
 
