@@ -1,9 +1,11 @@
 using System.Net;
 using Microsoft.AspNetCore.Http;
+using RendaLia.Helpers;
 using RendaLia.Helpers.Web;
 
 namespace RendaLia.Tests;
 
+[Collection("Server")]
 public class FoundationTests
 {
     [Fact]
@@ -42,5 +44,24 @@ public class FoundationTests
     {
         Assert.Equal(IPAddress.Parse("192.0.2.5"), ContextHelpers.GetIpFromContext(Request("::ffff:192.0.2.5")));
         Assert.Equal(IPAddress.Parse("2001:db8::1"), ContextHelpers.GetIpFromContext(Request("2001:db8::1")));
+    }
+
+    [Fact]
+    public async Task PortSettingsReadsTheFileAndWritesTheDefaultsWhenItIsMissing()
+    {
+        var path = Path.Combine(Program.ServerDir, "Settings.json");
+        try
+        {
+            File.Delete(path);
+            Assert.Equal((80, 443), await PortSettings.ReadOrCreateAsync());
+            Assert.Equal((80, 443), await PortSettings.ReadOrCreateAsync());
+
+            await File.WriteAllTextAsync(path, """{"HttpPort":8081,"HttpsPort":8444}""");
+            Assert.Equal((8081, 8444), await PortSettings.ReadOrCreateAsync());
+        }
+        finally
+        {
+            File.Delete(path);
+        }
     }
 }
