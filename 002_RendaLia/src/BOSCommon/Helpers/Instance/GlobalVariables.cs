@@ -8,8 +8,7 @@ namespace BOSCommon.Helpers.Instance;
 public static class GlobalVariables
 {
     public static SemanticVersion InformationalVersion { get; } = SemanticVersion.Parse(
-        (Assembly.GetEntryAssembly()?.GetName().Name == "RendaLia" ? Assembly.GetEntryAssembly() : typeof(GlobalVariables).Assembly)!
-            .GetCustomAttribute<AssemblyInformationalVersionAttribute>()!.InformationalVersion);
+        typeof(GlobalVariables).Assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()!.InformationalVersion);
 
     /// <summary>
     /// The version with its pre-release label but without build metadata.
