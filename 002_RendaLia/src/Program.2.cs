@@ -493,7 +493,9 @@ public static class Program
         if (parseResult.GetValue(ServerArguments.DeleteBuilding) && Directory.Exists(BuildingDir))
         {
             // Deletes the building directory with all its data and media; this runs before the
-            // 4.11.x check in Main, so that check then sees no old configuration.
+            // 4.11.x check in Main, so that check then sees no old configuration. Pooled connections
+            // (--clear-blocklist leaves one) would keep serving the deleted database.
+            Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
             Directory.Delete(BuildingDir, true);
             OutputHelper.Console("Building directory cleared.", "LOG");
         }
