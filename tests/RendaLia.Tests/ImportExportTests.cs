@@ -1,4 +1,23 @@
+using System.IO.Compression;
 using System.Text;
+using BOSCommon.Database;
+using BOSCommon.Docker;
+using BOSCommon.Helpers.Hardware;
+using BOSCommon.Interfaces;
+using Microsoft.EntityFrameworkCore;
+using RendaLia.Common.Enums;
+using RendaLia.Database.Configuration;
+using RendaLia.Database.Configuration.Nodes;
+using RendaLia.Database.Configuration.Values;
+using RendaLia.Docker;
+using RendaLia.Web.Extensions;
+using RendaLia.Web.Infrastructure.Uploads.Interfaces;
+using RendaLia.Web.Services.Blocklist;
+using RendaLia.Web.Services.Configuration;
+using RendaLia.Web.Services.Configuration.Data;
+using RendaLia.Web.Services.Configuration.Import;
+using RendaLia.Web.Services.Configuration.Interfaces;
+using RendaLia.Web.Services.Server.Interfaces;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting.Internal;
 using Microsoft.Extensions.Logging.Abstractions;
@@ -17,10 +36,12 @@ using RendaLia.Web.Infrastructure.Archives;
 
 namespace RendaLia.Tests;
 
-[Collection("Server")]
+/// <summary>
+/// Uploads, background operations and the archive rules, on a temp folder.
+/// </summary>
 public sealed class ImportExportTests : IDisposable
 {
-    private sealed class TempPaths(string root) : IAppPaths
+    internal sealed class TempPaths(string root) : IAppPaths
     {
         public string AppDataDir => Path.Combine(root, "App");
         public string BuildingDir => Path.Combine(AppDataDir, "Building");
@@ -45,14 +66,16 @@ public sealed class ImportExportTests : IDisposable
 
     public void Dispose() => Directory.Delete(_root, true);
 
-    private async Task<string> UploadChunksAsync(params string[] chunks)
+    internal static async Task<string> UploadChunksAsync(IUploadStorageService storage, params string[] chunks)
     {
         var id = Guid.NewGuid().ToString();
         // Out of order on purpose: assembly follows the chunk index.
         for (int i = chunks.Length - 1; i >= 0; i--)
-            await _storage.SaveChunkAsync(id, i, new MemoryStream(Encoding.UTF8.GetBytes(chunks[i])), default);
+            await storage.SaveChunkAsync(id, i, new MemoryStream(Encoding.UTF8.GetBytes(chunks[i])), default);
         return id;
     }
+
+    private Task<string> UploadChunksAsync(params string[] chunks) => UploadChunksAsync(_storage, chunks);
 
     [Fact]
     public async Task ChunksAreJoinedInIndexOrderAndTheirFolderRemoved()
@@ -108,25 +131,6 @@ public sealed class ImportExportTests : IDisposable
     }
 
     [Fact]
-    public async Task CompleteAndUploadDatafileAssembleChunkedUploads()
-    {
-        var root = new NodeHost { Name = "Building", NodeObject = new Building() };
-        var general = new NodeHost { Name = "General", Parent = root, NodeObject = new General(), Guid = Guid.NewGuid() };
-        root.Nodes.Add(general);
-        var server = new TestServer(_paths.AppDataDir) { Configuration = root };
-        RendaLiaInstance.Server = server;
-        var controller = new UploadController(_storage, server, NullLogger<UploadController>.Instance);
-
-        Assert.IsType<OkResult>(await controller.UploadCompleteAsync(new CompleteUploadRequest(await UploadChunksAsync("P", "K"), 2, "my.ccbackup")));
-        Assert.Equal("PK", File.ReadAllText(Assert.Single(Directory.GetFiles(_paths.UploadDir, "Upload_*.ccbackup"))));
-
-        var id = await UploadChunksAsync("da", "ta");
-        Assert.IsType<OkResult>(await controller.UploadDataFileAsync(new UploadDataFileRequest(id, 2, null, "general", "notes.txt")));
-        Assert.Equal("data", File.ReadAllText(Path.Combine(_paths.DataDir, general.Guid.ToString(), "notes.txt")));
-        Assert.Empty(Directory.GetFiles(_paths.UploadDir, "DataFile_*"));
-    }
-
-    [Fact]
     public void ValidatorAcceptsBackupImportAndLegacyKindsByExtension()
     {
         var validator = new ConfigurationFileValidator();
@@ -137,5 +141,198 @@ public sealed class ImportExportTests : IDisposable
         Assert.False(validator.IsValidImportFileExtention("old.backup"));
         Assert.True("old.backup".IsLegacyBackup());
         Assert.False("Configuration.bin".IsLegacyBackup());
+    }
+}
+
+/// <summary>
+/// Export, import, backup and restore through the services Program.2.cs registers, on the real
+/// <see cref="RendaLiaMain"/> and the program's own folders.
+/// </summary>
+[Collection("Server")]
+public sealed class ImportExportServerTests : IAsyncLifetime
+{
+    private readonly string _root = Directory.CreateTempSubdirectory("rendalia-ies-").FullName;
+    private readonly ServiceProvider _services = BuildServices();
+    private readonly IServiceScope _scope;
+    private readonly RendaLiaMain _main;
+
+    public ImportExportServerTests()
+    {
+        _scope = _services.CreateScope();
+        _main = Get<RendaLiaMain>();
+    }
+
+    /// <summary>
+    /// What the server core and these services need, registered as Program.2.cs registers them.
+    /// </summary>
+    private static ServiceProvider BuildServices()
+    {
+        var hardwareInfo = new HardwareInfo();
+        var services = new ServiceCollection().AddSingleton(hardwareInfo);
+        services.AddDbContextFactory<ConfigurationContext>(options => options
+            .UseSqlite($"Data Source={Path.Combine(Program.BuildingDir, ConfigurationContext.FileName)}")
+            .AddInterceptors(new SqlitePragmaInterceptor(hardwareInfo.IsSdCardHardware)));
+        return services
+            .AddSingleton<IServer, RendaLiaMain>()
+            .AddSingleton<RendaLiaMain>(sp => (RendaLiaMain)sp.GetRequiredService<IServer>())
+            .AddSingleton<IServerContext>(sp => (IServerContext)sp.GetRequiredService<IServer>())
+            .AddSingleton<IValueService, ValueService>()
+            .AddSingleton<INodeObjectWriteService, NodeObjectWriteService>()
+            .AddSingleton<NodeService>()
+            .AddSingleton<IBlocklistService, BlocklistService>()
+            .AddSingleton<IDockerManager, DockerManager>()
+            .AddFileSystemServices().AddDatabaseServices().AddRepositoryServices().AddConfigurationServices()
+            .AddArchiveServices().AddUploadsServices()
+            .BuildServiceProvider();
+    }
+
+    private T Get<T>() => _scope.ServiceProvider.GetRequiredService<T>();
+
+    /// <summary>
+    /// Each test starts on a new building.
+    /// </summary>
+    public async Task InitializeAsync()
+    {
+        RendaLiaInstance.Server = _main;
+        await _main.ClearConfigurationDirectoryAsync(default);
+        await _main.StartConfigurationAsync();
+    }
+
+    public async Task DisposeAsync()
+    {
+        await _main.StopConfigurationAsync();
+        _scope.Dispose();
+        await _services.DisposeAsync();
+        Directory.Delete(_root, true);
+    }
+
+    /// <summary>
+    /// Names, node types, the one persisted value and the order of a subtree.
+    /// </summary>
+    private static string Shape(NodeHost host) =>
+        $"{host.Name}:{host.NodeObject.GetType().Name}{(host.NodeObject is Building b ? "=" + b.LastSeenBlocklistId : "")}[{string.Join(",", host.Nodes.Select(Shape))}]";
+
+    /// <summary>
+    /// Adds Areas\Wing (with Floor and Meter, which holds a value) to the running building and its database.
+    /// </summary>
+    private async Task<NodeHost> AddWingAsync()
+    {
+        var areas = _main.Configuration.GetNode("Areas");
+        var wing = new NodeHost { Name = "Wing", Guid = Guid.NewGuid(), NodeObject = new Areas(), Parent = areas };
+        foreach (var (name, node) in new (string, NodeBase)[] { ("Floor", new Devices()), ("Meter", new Building { LastSeenBlocklistId = 42 }) })
+            wing.Nodes.Add(new NodeHost { Name = name, Guid = Guid.NewGuid(), NodeObject = node, Parent = wing });
+        areas.Nodes.Add(wing);
+        await Get<NodeService>().AddNewNodeAsync(wing, default);
+        return wing;
+    }
+
+    private async Task<CompleteUploadRequest> UploadAsync(byte[] file)
+    {
+        var id = Guid.NewGuid().ToString();
+        await Get<IUploadStorageService>().SaveChunkAsync(id, 0, new MemoryStream(file), default);
+        return new CompleteUploadRequest(id, 1, "file.zip");
+    }
+
+    private async Task ReloadAsync()
+    {
+        await _main.StopConfigurationAsync();
+        await _main.StartConfigurationAsync();
+    }
+
+    [Fact]
+    public async Task CompleteAndUploadDatafileAssembleChunkedUploads()
+    {
+        var paths = new ImportExportTests.TempPaths(_root);
+        var storage = new UploadStorageService(new PhysicalFileSystem(), paths);
+        var controller = new UploadController(storage, _main, NullLogger<UploadController>.Instance);
+
+        Assert.IsType<OkResult>(await controller.UploadCompleteAsync(new CompleteUploadRequest(await ImportExportTests.UploadChunksAsync(storage, "P", "K"), 2, "my.ccbackup")));
+        Assert.Equal("PK", File.ReadAllText(Assert.Single(Directory.GetFiles(paths.UploadDir, "Upload_*.ccbackup"))));
+
+        var id = await ImportExportTests.UploadChunksAsync(storage, "da", "ta");
+        Assert.IsType<OkResult>(await controller.UploadDataFileAsync(new UploadDataFileRequest(id, 2, null, "general", "notes.txt")));
+        Assert.Equal("data", File.ReadAllText(Path.Combine(Program.DataDir, _main.Configuration.GetNode("General").Guid.ToString(), "notes.txt")));
+        Assert.Empty(Directory.GetFiles(paths.UploadDir, "DataFile_*"));
+    }
+
+    [Fact]
+    public async Task ExportedSubtreeImportedUnderAnotherNodeIsTheSameAlsoAfterAReload()
+    {
+        var wing = await AddWingAsync();
+        var export = new MemoryStream();
+        await Get<IConfigurationExportService>().WriteExportAsync(wing.Id!.Value, "", true, export, default);
+        var import = Get<IConfigurationImportService>();
+        async Task ImportAsync(NodeHost target, ImportActionEnum action)
+        {
+            var upload = await UploadAsync(export.ToArray());
+            await import.ImportFromUploadAsync(new ImportFromUploadRequest
+                { UploadId = upload.UploadId, TotalChunks = 1, FileName = "w.ccexport", TargetId = target.Id!.Value, SourceId = wing.Id!.Value, ImportAction = action });
+        }
+
+        // Added as the last child of Tasks; then a copy replaces the first Wing in its place.
+        await ImportAsync(_main.Configuration.GetNode("Tasks"), ImportActionEnum.Add);
+        await ImportAsync(wing, ImportActionEnum.Replace);
+        var expected = $"Tasks:Tasks[{Shape(wing)}]";
+        for (int reload = 0; reload < 2; reload++, await ReloadAsync())
+        {
+            Assert.Equal(expected, Shape(_main.Configuration.GetNode("Tasks")));
+            var areas = _main.Configuration.GetNode("Areas");
+            Assert.Equal(Shape(wing), Shape(Assert.Single(areas.Nodes)));
+            Assert.NotEqual(wing.Guid, areas.Nodes[0].Guid);
+        }
+    }
+
+    [Fact]
+    public async Task BackupWrittenAndRestoredGivesBackTheBuilding()
+    {
+        var wing = await AddWingAsync();
+        var dataFile = Path.Combine(Program.DataDir, wing.Guid.ToString(), "notes.txt");
+        Directory.CreateDirectory(Path.GetDirectoryName(dataFile)!);
+        File.WriteAllText(dataFile, "n");
+        var building = Shape(_main.Configuration);
+        var backup = new MemoryStream();
+        await Get<IConfigurationBackupService>().WriteBackupAsync(BackupType.Manual, null, backup, default);
+
+        await _main.StopConfigurationAsync();
+        await _main.ClearConfigurationDirectoryAsync(default);
+        await _main.StartConfigurationAsync();
+        Assert.NotEqual(building, Shape(_main.Configuration));
+
+        await Get<IConfigurationRestoreService>().RestoreFromUploadAsync(await UploadAsync(backup.ToArray()), false, default);
+        Assert.Equal(building, Shape(_main.Configuration));
+        Assert.Equal(wing.Guid, _main.Configuration.GetNode("Areas\\Wing").Guid);
+        Assert.Equal("n", File.ReadAllText(dataFile));
+    }
+
+    [Fact]
+    public async Task FailedRestoreRollsBackToTheNewestPreRestoreBackup()
+    {
+        await AddWingAsync();
+        var building = Shape(_main.Configuration);
+        Directory.CreateDirectory(Program.BackupsDir);
+        var preRestore = Path.Combine(Program.BackupsDir, ConfigurationBackupService.BackupFileName(BackupType.PreRestore, DateTime.UtcNow));
+        try
+        {
+            await using (var file = File.Create(preRestore))
+                await Get<IConfigurationBackupService>().WriteBackupAsync(BackupType.PreRestore, null, file, default);
+
+            // It holds the database entry, so it passes the check, but its file "Building" cannot
+            // be written where the restore has just made the building folder.
+            var broken = new MemoryStream();
+            using (var zip = new ZipArchive(broken, ZipArchiveMode.Create, true))
+            {
+                zip.CreateEntry($"RendaLia/Building/{ConfigurationContext.FileName}");
+                zip.CreateEntry("RendaLia/Building");
+            }
+
+            var upload = await UploadAsync(broken.ToArray());
+            var error = await Assert.ThrowsAsync<UserFacingException>(() => Get<IConfigurationRestoreService>().RestoreFromUploadAsync(upload, true, default));
+            Assert.Equal("Restore failed. Rollback restored successfully.", error.Message);
+            Assert.Equal(building, Shape(_main.Configuration));
+        }
+        finally
+        {
+            File.Delete(preRestore);
+        }
     }
 }

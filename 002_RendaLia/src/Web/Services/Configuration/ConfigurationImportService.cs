@@ -18,6 +18,7 @@ using RendaLia.Web.Infrastructure.Uploads.Interfaces;
 using RendaLia.Web.Infrastructure.Uploads.Internal;
 using BOSGeneral;
 using BOSCommon.Node.Common;
+using RendaLia.Database.Configuration.Nodes;
 
 namespace RendaLia.Web.Services.Configuration
 {
@@ -38,8 +39,9 @@ namespace RendaLia.Web.Services.Configuration
         private readonly ImportDataLoader _dataLoader;
         private readonly ImportActionApplier _actionApplier;
         private readonly ImportDataProcessor _dataProcessor;
+        private readonly NodeService _nodeService;
 
-        public ConfigurationImportService(IServer rendaLia, IAppPaths appPaths, IFileSystem fileSystem, IConfigurationFileValidator fileValidator, IArchiveFactory archiveFactory, IArchiveExtractionService extractionService, IUploadStorageService uploadStorageService)
+        public ConfigurationImportService(IServer rendaLia, IAppPaths appPaths, IFileSystem fileSystem, IConfigurationFileValidator fileValidator, IArchiveFactory archiveFactory, IArchiveExtractionService extractionService, IUploadStorageService uploadStorageService, NodeService nodeService)
         {
             _rendaLia = rendaLia;
             _appPaths = appPaths;
@@ -48,6 +50,7 @@ namespace RendaLia.Web.Services.Configuration
             _archiveFactory = archiveFactory;
             _extractionService = extractionService;
             _uploadStorageService = uploadStorageService;
+            _nodeService = nodeService;
             _dataLoader = new ImportDataLoader();
             _actionApplier = new ImportActionApplier();
             _dataProcessor = new ImportDataProcessor(_fileSystem, _extractionService, _appPaths);
@@ -142,6 +145,13 @@ namespace RendaLia.Web.Services.Configuration
             var topNode = _actionApplier.Apply(target, importData, request.ImportAction);
 
             await _dataProcessor.ProcessAsync(archive, importData, topNode, request.ImportAction, ct);
+
+            // A replaced target leaves the database first (its children by the cascade), as its
+            // name may be the imported one's; the imported tree and its values are stored at the
+            // index it took.
+            if (request.ImportAction is ImportActionEnum.Replace)
+                await _nodeService.RemoveNodeAsync(target.Id!.Value);
+            await _nodeService.AddNewNodeAsync(topNode, ct, isInserted: true);
 
             OutputHelper.Console($"Successfully imported configuration for target {request.TargetId}");
         }
