@@ -42,25 +42,6 @@ namespace RendaLia.Web.Services.Blocklist
         }
 
         /// <summary>
-        /// Flushes once more after the loop: a host stopped before ExecuteAsync began never ran it.
-        /// </summary>
-        public override async Task StopAsync(CancellationToken cancellationToken)
-        {
-            await base.StopAsync(cancellationToken);
-            await FlushAsync(CancellationToken.None);
-        }
-
-        /// <summary>
-        /// Flushes once more after the stop: a stop that comes before ExecuteAsync has begun
-        /// cancels it unrun, and its own last flush with it.
-        /// </summary>
-        public override async Task StopAsync(CancellationToken cancellationToken)
-        {
-            await base.StopAsync(cancellationToken);
-            await FlushAsync(CancellationToken.None);
-        }
-
-        /// <summary>
         /// A failed flush is logged and the next period tries again with what is queued then.
         /// </summary>
         private async Task FlushAsync(CancellationToken cancellationToken)
