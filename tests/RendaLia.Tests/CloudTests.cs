@@ -61,44 +61,10 @@ public sealed class CloudStandInFixture : IAsyncLifetime
     }
 }
 
-/// <summary>
-/// A server whose cloud is the stand-in, unlicensed, with a Building as its configuration; it records reverts and debug logs.
-/// </summary>
-public sealed class CloudServer(string appDataDir) : IServer
-{
-    public List<string> Reverts { get; } = new();
-    public List<DebugLog> DebugLogs { get; } = new();
-    public NodeHost Configuration { get; } = new() { NodeObject = new Building() };
-    public ICloud Cloud { get; } = new CloudClient();
-    public License2 License => RendaLiaMain.ServerLicense.License;
-    public License2 GetLicense() => License;
-    public Task RevertToVersionAsync(string version, CancellationToken ct) { Reverts.Add(version); return Task.CompletedTask; }
-    public void LogDebugMessage(DebugLog log) => DebugLogs.Add(log);
-    public string GetAppDataDir() => appDataDir;
-    public string GetServerDir() => appDataDir;
-    public void Console(string text) { }
-    public void Debug(string text) { }
-    public bool ConfigurationLoading => false;
-    public HardwareInfo HardwareInfo { get; } = new();
-    public IOS OS => throw new NotSupportedException();
-    public Task StartedTask => Task.CompletedTask;
-    public bool IsAutoSpeedTestEnabled => false;
-    public event Action<bool> OnAutoSpeedTestChanged { add { } remove { } }
-    public void LogDeviceMessage(MessageType type, string source, string device, string message, Exception ex = null) { }
-    public void LogConfigMessage(AdminLogSourceType type, string user, string message) { }
-    public Task StopAsync() => throw new NotSupportedException();
-    public Task StopConfigurationAsync() => throw new NotSupportedException();
-    public Task StartConfigurationAsync() => throw new NotSupportedException();
-    public Task ClearConfigurationDirectoryAsync(CancellationToken ct) => throw new NotSupportedException();
-    public Task UploadConfigurationAsync(NodeHost configuration, CancellationToken ct) => throw new NotSupportedException();
-    public Task CleanUpServerDirectoryForRestoreAsync(CancellationToken ct) => throw new NotSupportedException();
-    public Task SpeedTestAsync() => throw new NotSupportedException();
-}
-
 [Collection("Server")]
 public class CloudTests : IClassFixture<CloudStandInFixture>
 {
-    private readonly CloudServer _server = new(Path.GetTempPath());
+    private readonly TestServer _server = new(Path.GetTempPath()) { Configuration = new() { NodeObject = new Building() }, Cloud = new CloudClient() };
 
     public CloudTests(CloudStandInFixture fixture)
     {

@@ -14,38 +14,6 @@ using RendaLia.Web.Controllers;
 
 namespace RendaLia.Tests;
 
-/// <summary>
-/// A server that only hands out its configuration and a data folder, for tests.
-/// </summary>
-public sealed class TestServer(string appDataDir) : IServer
-{
-    public NodeHost Configuration { get; set; }
-    public string GetAppDataDir() => appDataDir;
-    public string GetServerDir() => appDataDir;
-    public void Console(string text) { }
-    public void Debug(string text) { }
-    public bool ConfigurationLoading => false;
-    public HardwareInfo HardwareInfo => throw new NotSupportedException();
-    public License2 License => throw new NotSupportedException();
-    public ICloud Cloud => throw new NotSupportedException();
-    public IOS OS => throw new NotSupportedException();
-    public Task StartedTask => Task.CompletedTask;
-    public bool IsAutoSpeedTestEnabled => false;
-    public event Action<bool> OnAutoSpeedTestChanged { add { } remove { } }
-    public License2 GetLicense() => throw new NotSupportedException();
-    public void LogDeviceMessage(MessageType type, string source, string device, string message, Exception ex = null) { }
-    public void LogDebugMessage(DebugLog log) { }
-    public void LogConfigMessage(AdminLogSourceType type, string user, string message) { }
-    public Task StopAsync() => throw new NotSupportedException();
-    public Task StopConfigurationAsync() => throw new NotSupportedException();
-    public Task StartConfigurationAsync() => throw new NotSupportedException();
-    public Task ClearConfigurationDirectoryAsync(CancellationToken ct) => throw new NotSupportedException();
-    public Task UploadConfigurationAsync(NodeHost configuration, CancellationToken ct) => throw new NotSupportedException();
-    public Task CleanUpServerDirectoryForRestoreAsync(CancellationToken ct) => throw new NotSupportedException();
-    public Task RevertToVersionAsync(string version, CancellationToken ct) => throw new NotSupportedException();
-    public Task SpeedTestAsync() => throw new NotSupportedException();
-}
-
 [Collection("Server")]
 public sealed class ConfigurationTreeTests : IAsyncLifetime
 {

@@ -106,36 +106,4 @@ public class LogTests : IDisposable
         await _log.Users.AddItemAsync(new UsersLog(), CancellationToken.None);
         Assert.Single(_log.GetUsersLogMessages(Search(null)));
     }
-
-    /// <summary>
-    /// The server as the log database sees it: its app data directory and hardware.
-    /// </summary>
-    private sealed class TestServer(string appDataDir) : IServer
-    {
-        public NodeHost Configuration => null;
-        public bool ConfigurationLoading => false;
-        public HardwareInfo HardwareInfo { get; } = new HardwareInfo();
-        public License2 License => null;
-        public ICloud Cloud => null;
-        public IOS OS => null;
-        public Task StartedTask => Task.CompletedTask;
-        public bool IsAutoSpeedTestEnabled => false;
-        public event Action<bool> OnAutoSpeedTestChanged { add { } remove { } }
-        public void Console(string text) { }
-        public void Debug(string text) { }
-        public string GetAppDataDir() => appDataDir;
-        public string GetServerDir() => appDataDir;
-        public License2 GetLicense() => null;
-        public void LogDeviceMessage(MessageType type, string source, string device, string message, Exception ex = null) => throw new NotSupportedException();
-        public void LogDebugMessage(DebugLog log) => throw new NotSupportedException();
-        public void LogConfigMessage(AdminLogSourceType type, string user, string message) => throw new NotSupportedException();
-        public Task StopAsync() => throw new NotSupportedException();
-        public Task StopConfigurationAsync() => throw new NotSupportedException();
-        public Task StartConfigurationAsync() => throw new NotSupportedException();
-        public Task ClearConfigurationDirectoryAsync(CancellationToken ct) => throw new NotSupportedException();
-        public Task UploadConfigurationAsync(NodeHost configuration, CancellationToken ct) => throw new NotSupportedException();
-        public Task CleanUpServerDirectoryForRestoreAsync(CancellationToken ct) => throw new NotSupportedException();
-        public Task RevertToVersionAsync(string version, CancellationToken ct) => throw new NotSupportedException();
-        public Task SpeedTestAsync() => throw new NotSupportedException();
-    }
 }

@@ -50,46 +50,8 @@ public sealed class Lamp : NodeBase
 [Collection("Server")]
 public sealed class UsersBlocklistTests : IAsyncLifetime
 {
-    /// <summary>
-    /// A server holding an in-memory tree; like RendaLiaMain it is the IServerContext too.
-    /// </summary>
-    private sealed class Server : IServer, IServerContext
-    {
-        public NodeHost Configuration { get; set; }
-        public bool ConfigurationLoading { get; set; }
-        public List<(AdminLogSourceType Type, string Message)> ConfigLog { get; } = new();
-        public void LogConfigMessage(AdminLogSourceType type, string user, string message) => ConfigLog.Add((type, message));
-        public bool ToggleMessaging() => GlobalFlags.PreventMessaging = !GlobalFlags.PreventMessaging;
-        public string ServerName => "Test";
-        public int LicenseId => 0;
-        public string ControllerSerial => "";
-        public string ControllerType => "";
-        public HardwareInfo HardwareInfo { get; set; }
-        public License2 License => throw new NotSupportedException();
-        public ICloud Cloud => throw new NotSupportedException();
-        public IOS OS => throw new NotSupportedException();
-        public Task StartedTask => Task.CompletedTask;
-        public bool IsAutoSpeedTestEnabled => false;
-        public event Action<bool> OnAutoSpeedTestChanged { add { } remove { } }
-        public void Console(string text) { }
-        public void Debug(string text) { }
-        public string GetAppDataDir() => throw new NotSupportedException();
-        public string GetServerDir() => throw new NotSupportedException();
-        public License2 GetLicense() => throw new NotSupportedException();
-        public void LogDeviceMessage(MessageType type, string source, string device, string message, Exception ex = null) { }
-        public void LogDebugMessage(DebugLog log) { }
-        public Task StopAsync() => throw new NotSupportedException();
-        public Task StopConfigurationAsync() => throw new NotSupportedException();
-        public Task StartConfigurationAsync() => throw new NotSupportedException();
-        public Task ClearConfigurationDirectoryAsync(CancellationToken ct) => throw new NotSupportedException();
-        public Task UploadConfigurationAsync(NodeHost configuration, CancellationToken ct) => throw new NotSupportedException();
-        public Task CleanUpServerDirectoryForRestoreAsync(CancellationToken ct) => throw new NotSupportedException();
-        public Task RevertToVersionAsync(string version, CancellationToken ct) => throw new NotSupportedException();
-        public Task SpeedTestAsync() => throw new NotSupportedException();
-    }
-
     private readonly string _dir = Directory.CreateTempSubdirectory("rendalia-users-").FullName;
-    private readonly Server _server = new();
+    private readonly TestServer _server = new(Path.GetTempPath());
     private readonly Building _building = new() { BlocklistEnabled = true };
     private WebApplication _app;
     private HttpClient _client;
@@ -321,7 +283,8 @@ public sealed class UsersBlocklistTests : IAsyncLifetime
             Assert.Equal(HttpStatusCode.Unauthorized, (await SendAsync(HttpMethod.Post, "api/server/toggle-messaging")).StatusCode);
             await LoginAsync("admin", "secret");
             var response = await SendAsync(HttpMethod.Post, "api/server/toggle-messaging");
-            Assert.Equal(!before, await response.Content.ReadFromJsonAsync<bool>());
+            // The reply tells whether messaging is on now.
+            Assert.Equal(before, await response.Content.ReadFromJsonAsync<bool>());
             Assert.Equal(!before, GlobalFlags.PreventMessaging);
         }
         finally
