@@ -9,14 +9,6 @@ public static class LogUpdates
 {
     private static readonly ConcurrentDictionary<Type, DateTime> LastTimes = new ConcurrentDictionary<Type, DateTime>();
 
-    /// <summary>
-    /// The time an entry of the given kind was last written, or <see cref="DateTime.MinValue"/> if none was.
-    /// </summary>
-    public static DateTime GetLastTime(Type logType)
-    {
-        return LastTimes.TryGetValue(logType, out DateTime time) ? time : DateTime.MinValue;
-    }
-
     internal static void SetLastTime(Type logType, DateTime time)
     {
         LastTimes[logType] = time;
