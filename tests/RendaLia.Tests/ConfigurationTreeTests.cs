@@ -15,42 +15,8 @@ using RendaLia.Web.Controllers;
 namespace RendaLia.Tests;
 
 [Collection("Server")]
-public sealed class ConfigurationTreeTests : IAsyncLifetime
+public sealed class ConfigurationTreeTests : ConfigurationTreeTestBase
 {
-    private sealed class Factory(string path) : IDbContextFactory<ConfigurationContext>
-    {
-        public ConfigurationContext CreateDbContext() =>
-            new(new DbContextOptionsBuilder<ConfigurationContext>().UseSqlite($"Data Source={path};Pooling=False").Options);
-    }
-
-    private readonly string _dir = Directory.CreateTempSubdirectory("rendalia-config-").FullName;
-    private readonly Factory _factory;
-    private readonly ValueService _values;
-    private readonly NodeService _nodes;
-    private readonly TestServer _server;
-
-    public ConfigurationTreeTests()
-    {
-        _factory = new Factory(Path.Combine(_dir, ConfigurationContext.FileName));
-        _values = new ValueService(_factory);
-        _nodes = new NodeService(_factory, _values);
-        _server = new TestServer(_dir);
-    }
-
-    public async Task InitializeAsync()
-    {
-        // The first-start path of LoadNodesAsync without its folder clean-up under the real data folder.
-        await using (var db = _factory.CreateDbContext()) await db.Database.MigrateAsync();
-        await _nodes.CreateNewConfigurationStructureAsync(CancellationToken.None);
-        _values.StartWriter();
-    }
-
-    public async Task DisposeAsync()
-    {
-        await _values.StopWriterAsync();
-        Directory.Delete(_dir, true);
-    }
-
     private Task<NodeHost> LoadAsync() => _nodes.LoadNodesAsync(_server, CancellationToken.None);
 
     private static string[] Paths(NodeHost root) => root.GetNodeWithDescendants().Select(x => x.Path).ToArray();

@@ -22,40 +22,12 @@ public class TestLamp : NodeBase
     public bool Power { get; set; }
 }
 
-public sealed class SmartHomeTests : IAsyncLifetime
+public sealed class SmartHomeTests : ConfigurationTreeTestBase
 {
-    private sealed class Factory(string path) : IDbContextFactory<ConfigurationContext>
+    public override async Task InitializeAsync()
     {
-        public ConfigurationContext CreateDbContext() =>
-            new(new DbContextOptionsBuilder<ConfigurationContext>().UseSqlite($"Data Source={path};Pooling=False").Options);
-    }
-
-    private readonly string _dir = Directory.CreateTempSubdirectory("rendalia-smarthome-").FullName;
-    private readonly Factory _factory;
-    private readonly ValueService _values;
-    private readonly NodeService _nodes;
-    private readonly TestServer _server;
-
-    public SmartHomeTests()
-    {
-        _factory = new Factory(Path.Combine(_dir, ConfigurationContext.FileName));
-        _values = new ValueService(_factory);
-        _nodes = new NodeService(_factory, _values);
-        _server = new TestServer(_dir);
-    }
-
-    public async Task InitializeAsync()
-    {
-        await using (var db = _factory.CreateDbContext()) await db.Database.MigrateAsync();
-        await _nodes.CreateNewConfigurationStructureAsync(CancellationToken.None);
-        _values.StartWriter();
+        await base.InitializeAsync();
         _server.Configuration = await _nodes.LoadNodesAsync(_server, CancellationToken.None);
-    }
-
-    public async Task DisposeAsync()
-    {
-        await _values.StopWriterAsync();
-        Directory.Delete(_dir, true);
     }
 
     /// <summary>

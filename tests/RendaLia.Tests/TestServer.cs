@@ -5,6 +5,10 @@ using BOSCommon.Interfaces;
 using BOSCommon.Log.Common;
 using BOSCommon.Log.Data;
 using BOSCommon.Node.Common;
+using Microsoft.EntityFrameworkCore;
+using RendaLia.Database.Configuration;
+using RendaLia.Database.Configuration.Nodes;
+using RendaLia.Database.Configuration.Values;
 using RendaLia.Web.Services.Server.Interfaces;
 
 namespace RendaLia.Tests;
@@ -48,4 +52,45 @@ public sealed class TestServer(string appDataDir) : IServer, IServerContext
     public Task UploadConfigurationAsync(NodeHost configuration, CancellationToken ct) => throw new NotSupportedException();
     public Task CleanUpServerDirectoryForRestoreAsync(CancellationToken ct) => throw new NotSupportedException();
     public Task SpeedTestAsync() => throw new NotSupportedException();
+}
+
+/// <summary>
+/// The default configuration tree in a database in the test's own folder, with its value writer
+/// running, and a <see cref="TestServer"/> on that folder.
+/// </summary>
+public abstract class ConfigurationTreeTestBase : IAsyncLifetime
+{
+    private sealed class Factory(string path) : IDbContextFactory<ConfigurationContext>
+    {
+        public ConfigurationContext CreateDbContext() =>
+            new(new DbContextOptionsBuilder<ConfigurationContext>().UseSqlite($"Data Source={path};Pooling=False").Options);
+    }
+
+    protected readonly string _dir = Directory.CreateTempSubdirectory("rendalia-tree-").FullName;
+    protected readonly IDbContextFactory<ConfigurationContext> _factory;
+    protected readonly ValueService _values;
+    protected readonly NodeService _nodes;
+    protected readonly TestServer _server;
+
+    protected ConfigurationTreeTestBase()
+    {
+        _factory = new Factory(Path.Combine(_dir, ConfigurationContext.FileName));
+        _values = new ValueService(_factory);
+        _nodes = new NodeService(_factory, _values);
+        _server = new TestServer(_dir);
+    }
+
+    public virtual async Task InitializeAsync()
+    {
+        // The first-start path of LoadNodesAsync without its folder clean-up under the real data folder.
+        await using (var db = _factory.CreateDbContext()) await db.Database.MigrateAsync();
+        await _nodes.CreateNewConfigurationStructureAsync(CancellationToken.None);
+        _values.StartWriter();
+    }
+
+    public async Task DisposeAsync()
+    {
+        await _values.StopWriterAsync();
+        Directory.Delete(_dir, true);
+    }
 }
