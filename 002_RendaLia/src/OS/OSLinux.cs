@@ -36,7 +36,7 @@ namespace RendaLia.OS
             // Runs in the background; StopAsync waits for it so shutdown does not cut off the
             // state file write.
             _ipOptionsFilter = IpOptionsFilter.SetUpAsync(Path.Combine(Program.LocalDir, "IpOptionsFilterAppliedFor.txt"),
-                (type, message, ex) => BOSCommon.Helpers.Instance.RendaLiaInstance.Server.LogDeviceMessage(type, "BOSCommon", "Server", message, ex),
+                (type, message, ex) => BOSCommon.Helpers.Instance.RendaLiaInstance.Server.LogDeviceMessage(type, "NORSAVANCommon", "Server", message, ex),
                 IpOptionsFilter.RunScriptAsync);
         }
 

@@ -102,7 +102,7 @@ public class GoogleHomeController : ControllerBase
     {
         _serverMain.LogDeviceMessage(
             MessageType.Critical,
-            "BOSGoogleSmartHome",
+            "NORSAVANGoogleSmartHome",
             "Google Smart Home",
             "SmartHome request failed. Request body:\r\n" + requestBody,
             exception);
