@@ -25,6 +25,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 using RendaLia.Database.Configuration;
+using RendaLia.Database.Configuration.Nodes;
 using RendaLia.Database.Configuration.Values;
 using RendaLia.Web.Authentication;
 using RendaLia.Web.Controllers;
@@ -87,6 +88,7 @@ public sealed class UsersBlocklistTests : IAsyncLifetime
             .AddSingleton<IServer>(_server)
             .AddSingleton<IServerContext>(sp => (IServerContext)sp.GetRequiredService<IServer>())
             .AddSingleton<IBlocklistService, BlocklistService>()
+            .AddSingleton<INodeObjectWriteService, NodeObjectWriteService>()
             .AddHostedService<BlocklistLastBlockedFlushService>()
             .Configure<ForwardedHeadersOptions>(TrustedNetworkOptions.Configure);
         builder.Services.AddScoped<IUserClaimsPrincipalFactory<User>, BosUserClaimsPrincipalFactory>();
@@ -112,6 +114,12 @@ public sealed class UsersBlocklistTests : IAsyncLifetime
             await db.Database.MigrateAsync();
             db.Blocklist.Add(new BlocklistItem { Address = IPAddress.Parse("198.51.100.7"), LastBlockedUtc = DateTime.UtcNow });
             await db.SaveChangesAsync();
+            foreach (var host in root.GetNodeWithDescendants())
+            {
+                var item = db.Nodes.Add(new NodeItem(host)).Entity;
+                await db.SaveChangesAsync();
+                host.Id = item.Id;
+            }
         }
         _blocklist = _app.Services.GetRequiredService<IBlocklistService>();
         // What RendaLiaMain does as the server starts.
@@ -268,6 +276,20 @@ public sealed class UsersBlocklistTests : IAsyncLifetime
         Assert.Equal(7, ((Lamp)_server.Configuration.GetNode(@"Devices\Lamp")!.NodeObject).Level);
         var call = await SendAsync(HttpMethod.Post, "API/RPC/CallFunction", new { ObjectName = @"Devices\Lamp", FunctionName = "Greet", Value = new[] { "\"Ann\"", "2" } }, basic: "rpc:pw");
         Assert.Equal("\"Hello Ann Hello Ann\"", await call.Content.ReadAsStringAsync());
+        var admin = (User)_server.Configuration.GetNode(@"General\Users\Admin")!.NodeObject;
+        var before = admin.Password;
+        await SendAsync(HttpMethod.Post, "API/RPC/CallFunction", new { ObjectName = @"General\Users\Admin", FunctionName = "SetPasswordFromUnhashed", Value = new[] { "\"new\"" } }, basic: "rpc:pw");
+        // What SetValue and CallFunction changed is in the database once the writer has flushed.
+        await _app.Services.GetRequiredService<INodeObjectWriteService>().FlushPendingDataAsync();
+        async Task<NodeBase> StoredAsync(string path)
+        {
+            await using var db = _factory.CreateDbContext();
+            var id = _server.Configuration.GetNode(path)!.Id;
+            return (await db.Nodes.SingleAsync(x => x.Id == id)).GetNodeHost().NodeObject;
+        }
+        Assert.Equal(7, ((Lamp)await StoredAsync(@"Devices\Lamp")).Level);
+        Assert.NotEqual(before, admin.Password);
+        Assert.Equal(admin.Password, ((User)await StoredAsync(@"General\Users\Admin")).Password);
 
         var request = new { ObjectName = @"Devices\Lamp", ValueName = "Level" };
         for (var i = 0; i < 9; i++) Assert.Equal(HttpStatusCode.Unauthorized, (await SendAsync(HttpMethod.Post, "API/RPC/GetValue", request, "203.0.113.20", "rpc:nope")).StatusCode);

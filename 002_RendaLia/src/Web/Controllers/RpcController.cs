@@ -4,6 +4,7 @@ using BOSCommon.Node.Common;
 using BOSCommon.ValueTypes;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
+using RendaLia.Database.Configuration.Nodes;
 using System;
 using System.Collections.Generic;
 using System.Reflection;
@@ -17,7 +18,7 @@ namespace RendaLia.Web.Controllers
     /// </summary>
     [Route("API/RPC")]
     [ApiController]
-    public class RpcController : ControllerBase
+    public class RpcController(INodeObjectWriteService nodeWriteService) : ControllerBase
     {
         public class GetValueRequest
         {
@@ -179,6 +180,7 @@ namespace RendaLia.Web.Controllers
             // format must match that type.
             var valueToSet = BosSerializer.Deserialize(data.Value, type);
             property.SetValue(nodeObject, valueToSet);
+            nodeWriteService.MarkDirty(nodeHost.Id!.Value, nodeObject);
 
             // Reads the value back after setting it, so the response shows what the setter
             // actually stored, which may differ from the input.
@@ -289,6 +291,7 @@ namespace RendaLia.Web.Controllers
             }
 
             var result = nodeHost.CallFunction(data.FunctionName, args);
+            nodeWriteService.MarkDirty(nodeHost.Id!.Value, nodeHost.NodeObject);
 
             if (result != null)
             {
