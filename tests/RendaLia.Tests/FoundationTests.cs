@@ -47,7 +47,7 @@ public class FoundationTests
     }
 
     [Fact]
-    public async Task PortSettingsReadsTheFileAndWritesTheDefaultsWhenItIsMissing()
+    public async Task PortSettingsReadsTheFileAndGivesTheDefaultsWhenItIsMissingOrMalformed()
     {
         var path = Path.Combine(Program.ServerDir, "Settings.json");
         try
@@ -58,6 +58,11 @@ public class FoundationTests
 
             await File.WriteAllTextAsync(path, """{"HttpPort":8081,"HttpsPort":8444}""");
             Assert.Equal((8081, 8444), await PortSettings.ReadOrCreateAsync());
+
+            // A half-written file gives the defaults, also before the server core has started.
+            BOSCommon.Helpers.Instance.RendaLiaInstance.Server = null;
+            await File.WriteAllTextAsync(path, """{"HttpPort":""");
+            Assert.Equal((80, 443), await PortSettings.ReadOrCreateAsync());
         }
         finally
         {

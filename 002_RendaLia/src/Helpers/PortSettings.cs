@@ -30,7 +30,7 @@ public static class PortSettings
         {
             // Any failure, including the JSON null case thrown above, is logged and the defaults
             // returned.
-            BOSCommon.Helpers.Instance.RendaLiaInstance.Server.Console("Error reading settings file: " + err.Message);
+            OutputHelper.Console("Error reading settings file: " + err.Message);
             return (portSettings.HttpPort, portSettings.HttpsPort);
         }
     }
