@@ -19,6 +19,8 @@ using RendaLia.Web.Services.Configuration.Import;
 using RendaLia.Web.Services.Configuration.Interfaces;
 using RendaLia.Web.Services.Server.Interfaces;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Hosting.Internal;
 using Microsoft.Extensions.Logging.Abstractions;
 using RendaLia.Web.Infrastructure.FileSystem;
@@ -183,6 +185,7 @@ public sealed class ImportExportServerTests : IAsyncLifetime
             .AddSingleton<IDockerManager, DockerManager>()
             .AddFileSystemServices().AddDatabaseServices().AddRepositoryServices().AddConfigurationServices()
             .AddArchiveServices().AddUploadsServices()
+            .AddLogging().AddSingleton<IHostApplicationLifetime>(new ApplicationLifetime(NullLogger<ApplicationLifetime>.Instance))
             .BuildServiceProvider();
     }
 
@@ -309,12 +312,14 @@ public sealed class ImportExportServerTests : IAsyncLifetime
     {
         await AddWingAsync();
         var building = Shape(_main.Configuration);
-        Directory.CreateDirectory(Program.BackupsDir);
-        var preRestore = Path.Combine(Program.BackupsDir, ConfigurationBackupService.BackupFileName(BackupType.PreRestore, DateTime.UtcNow));
+        // The pre-restore backup a client takes through the backup route before it restores.
+        var controller = new ImportExportController(Get<BackgroundOperationRegistry>(), Get<BackupProgressTracker>(), Get<IAppPaths>())
+            { ControllerContext = new() { HttpContext = new DefaultHttpContext { RequestServices = _scope.ServiceProvider } } };
+        var started = (OperationStartedResponse)Assert.IsType<OkObjectResult>(controller.Backup(null, BackupType.PreRestore)).Value!;
+        await Get<BackgroundOperationRegistry>().GetCompletion(started.Id)!;
+        var preRestore = Assert.Single(Directory.GetFiles(Program.BackupsDir, "*_PreRestore.ccbackup"));
         try
         {
-            await using (var file = File.Create(preRestore))
-                await Get<IConfigurationBackupService>().WriteBackupAsync(BackupType.PreRestore, null, file, default);
 
             // It holds the database entry, so it passes the check, but its file "Building" cannot
             // be written where the restore has just made the building folder.

@@ -41,8 +41,8 @@ public class ImportExportController(BackgroundOperationRegistry operations, Back
 
     /// <summary>Writes a backup of the whole server under the backups folder; it stays there when the building keeps backups.</summary>
     [HttpPost("backup")]
-    public IActionResult Backup([FromQuery] string? comment) =>
-        Start(async (services, ct) => await services.GetRequiredService<IConfigurationBackupService>().CreateBackupAsync(BackupType.Manual, comment, ct),
+    public IActionResult Backup([FromQuery] string? comment, [FromQuery] BackupType type = BackupType.Manual) =>
+        Start(async (services, ct) => await services.GetRequiredService<IConfigurationBackupService>().CreateBackupAsync(type, comment, ct),
               () => backupProgress.Percent,
               HttpContext.RequestServices.GetRequiredService<IConfigurationBackupService>().KeepsBackupsOnServer);
 

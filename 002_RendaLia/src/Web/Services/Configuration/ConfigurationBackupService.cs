@@ -298,6 +298,7 @@ namespace RendaLia.Web.Services.Configuration
                 _totalBytes = CountTotalBackupBytes();
                 _backedUpBytes = 0;
 
+                _fileSystem.CreateDirectory(Path.GetDirectoryName(filePath));
                 await using (var writeStream = new FileStream(tempPath, FileMode.Create, FileAccess.Write, FileShare.None))
                 {
                     await WriteBackupAsync(backupType, comment, writeStream, ct);
