@@ -320,7 +320,6 @@ public sealed class ImportExportServerTests : IAsyncLifetime
         var preRestore = Assert.Single(Directory.GetFiles(Program.BackupsDir, "*_PreRestore.ccbackup"));
         try
         {
-
             // It holds the database entry, so it passes the check, but its file "Building" cannot
             // be written where the restore has just made the building folder.
             var broken = new MemoryStream();

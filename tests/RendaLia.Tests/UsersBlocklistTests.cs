@@ -114,13 +114,11 @@ public sealed class UsersBlocklistTests : IAsyncLifetime
             await db.Database.MigrateAsync();
             db.Blocklist.Add(new BlocklistItem { Address = IPAddress.Parse("198.51.100.7"), LastBlockedUtc = DateTime.UtcNow });
             await db.SaveChangesAsync();
-            foreach (var host in root.GetNodeWithDescendants())
-            {
-                var item = db.Nodes.Add(new NodeItem(host)).Entity;
-                await db.SaveChangesAsync();
-                host.Id = item.Id;
-            }
         }
+        var values = new ValueService(_factory);
+        values.StartWriter();
+        await new NodeService(_factory, values).AddNewNodeAsync(root, CancellationToken.None);
+        await values.StopWriterAsync();
         _blocklist = _app.Services.GetRequiredService<IBlocklistService>();
         // What RendaLiaMain does as the server starts.
         await _blocklist.ReloadAsync(CancellationToken.None);
