@@ -1,4 +1,5 @@
 using System;
+using System.Buffers.Binary;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
@@ -63,11 +64,11 @@ namespace RendaLia.Http
             }
 
             var resText = new StringBuilder();
-            resText.AppendLine("HTTP/1.1 101 Switching Protocols");
-            resText.AppendLine("Upgrade: websocket");
-            resText.AppendLine("Connection: Upgrade");
-            resText.AppendLine("Sec-WebSocket-Accept: " + hash);
-            resText.AppendLine("");
+            resText.Append("HTTP/1.1 101 Switching Protocols\r\n");
+            resText.Append("Upgrade: websocket\r\n");
+            resText.Append("Connection: Upgrade\r\n");
+            resText.Append("Sec-WebSocket-Accept: " + hash + "\r\n");
+            resText.Append("\r\n");
 
             var bytes = Encoding.ASCII.GetBytes(resText.ToString());
 
@@ -80,15 +81,23 @@ namespace RendaLia.Http
         {
             try
             {
+                // Bytes read but not yet decoded: a read may end inside a frame or hold several.
+                var count = 0;
                 while (true)
                 {
-                    var i = stream.Read(mBuffer, 0, mBuffer.Length);
+                    var i = stream.Read(mBuffer, count, mBuffer.Length - count);
                     if (i == 0) return;
-                    var requestID = DecodeMessage(mBuffer, i);
-                    if (string.IsNullOrEmpty(requestID) || requestID == "close") return;
-                    var hostedNode = Server.Configuration.GetNode(requestID);
-                    if (hostedNode?.NodeObject is ICameraDevice camera)
-                        Task.Run(() => camera.StartStream(stream));
+                    count += i;
+                    string requestID;
+                    while ((requestID = DecodeMessage(mBuffer, count, out var frameLength)) != null)
+                    {
+                        count -= frameLength;
+                        Array.Copy(mBuffer, frameLength, mBuffer, 0, count);
+                        if (string.IsNullOrEmpty(requestID) || requestID == "close") return;
+                        var hostedNode = Server.Configuration.GetNode(requestID);
+                        if (hostedNode?.NodeObject is ICameraDevice camera)
+                            Task.Run(() => camera.StartStream(stream));
+                    }
                 }
             }
             catch (Exception e)
@@ -98,10 +107,15 @@ namespace RendaLia.Http
             }
         }
 
-        private string DecodeMessage(byte[] bytes, int length)
+        /// <summary>
+        /// Decodes the first frame of the <paramref name="length"/> bytes read; null while they do not hold it whole.
+        /// </summary>
+        private string DecodeMessage(byte[] bytes, int length, out int frameLength)
         {
+            frameLength = 0;
+            if (length < 2) return null;
             var secondByte = bytes[1];
-            var dataLength = secondByte & 127;
+            long dataLength = secondByte & 127;
             var indexFirstMask = 2;
             if (dataLength == 126)
                 indexFirstMask = 4;
@@ -110,9 +124,16 @@ namespace RendaLia.Http
 
             var masks = bytes.Skip(indexFirstMask).Take(4);
             var indexFirstDataByte = indexFirstMask + 4;
+            if (length < indexFirstDataByte) return null;
+            if (indexFirstMask == 4)
+                dataLength = BinaryPrimitives.ReadUInt16BigEndian(bytes.AsSpan(2));
+            else if (indexFirstMask == 10)
+                dataLength = BinaryPrimitives.ReadInt64BigEndian(bytes.AsSpan(2));
+            if (length - indexFirstDataByte < dataLength) return null;
+            frameLength = indexFirstDataByte + (int)dataLength;
 
-            var decoded = new byte[length - indexFirstDataByte];
-            for (int i = indexFirstDataByte, j = 0; i < length; i++, j++)
+            var decoded = new byte[dataLength];
+            for (int i = indexFirstDataByte, j = 0; i < frameLength; i++, j++)
             {
                 decoded[j] = (byte)(bytes[i] ^ masks.ElementAt(j % 4));
             }

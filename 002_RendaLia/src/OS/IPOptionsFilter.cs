@@ -43,9 +43,8 @@ namespace RendaLia.OS
                 string? output = await RunOnceAsync(markerFile, RuleVersion, _timeout, runScript);
                 if (output != null)
                 {
-                    // Only the final line of output is logged; trailing newline gives an empty
-                    // last line.
-                    string last = output.Split('\n')[^1].Trim();
+                    // Only the final line of output is logged; a trailing newline is not a line.
+                    string last = output.TrimEnd().Split('\n')[^1].Trim();
                     log(MessageType.Information, "Firewall rule against CVE-2026-98432: " + last + ".", null);
                 }
             }

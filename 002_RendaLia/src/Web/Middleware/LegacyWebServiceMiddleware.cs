@@ -45,8 +45,7 @@ public class LegacyWebServiceMiddleware
             if (_webServiceEndpointNameCache == null)
             {
                 // Seeding with "" lets a request for "/" reach the service's Default method.
-                _webServiceEndpointNameCache = new[] { "" };
-                _webServiceEndpointNameCache = _webServiceEndpointNameCache.Union(typeof(WebService).GetMethods()
+                _webServiceEndpointNameCache = new[] { "" }.Union(typeof(WebService).GetMethods()
                     .Where(x => x.IsPublic)
                     .Select(x => x.Name));
             }
@@ -244,8 +243,8 @@ public class LegacyWebServiceMiddleware
 
             var content = request.ReadContent();
             // A non-empty body is deserialized as the first parameter's type; path or query
-            // parameters are then ignored.
-            if (content != null && content.Length != 0)
+            // parameters are then ignored. A method without parameters ignores the body.
+            if (content != null && content.Length != 0 && parameters.Length != 0)
             {
                 var argument = BosSerializer.Deserialize(Encoding.UTF8.GetString(content), parameters[0].ParameterType, BOSSerializerContextEnum.Default);
                 var result = method.Invoke(_server.WebService, new[] { argument });
