@@ -35,6 +35,7 @@ using BOSGeneral;
 using Microsoft.AspNetCore.Mvc;
 using RendaLia.Web.Controllers;
 using RendaLia.Web.Infrastructure.Archives;
+using RendaLia.Web.Infrastructure.Archives.Interfaces;
 
 namespace RendaLia.Tests;
 
@@ -143,6 +144,17 @@ public sealed class ImportExportTests : IDisposable
         Assert.False(validator.IsValidImportFileExtention("old.backup"));
         Assert.True("old.backup".IsLegacyBackup());
         Assert.False("Configuration.bin".IsLegacyBackup());
+    }
+
+    [Fact]
+    public async Task ExtractAllRefusesAnEntryLeadingOutOfTheTargetFolder()
+    {
+        var zip = new MemoryStream();
+        using (var writer = new ZipArchive(zip, ZipArchiveMode.Create, true))
+            writer.CreateEntry("../outside.txt");
+        using var archive = new ZipArchiveReader(zip);
+        await Assert.ThrowsAsync<InvalidDataException>(() => new ArchiveExtractionService().ExtractAllAsync(archive, _fs, _paths.AppDataDir, default));
+        Assert.False(File.Exists(Path.Combine(_root, "outside.txt")));
     }
 }
 
@@ -307,8 +319,21 @@ public sealed class ImportExportServerTests : IAsyncLifetime
         Assert.Equal("n", File.ReadAllText(dataFile));
     }
 
-    [Fact]
-    public async Task FailedRestoreRollsBackToTheNewestPreRestoreBackup()
+    private sealed class CancellingArchiveFactory(IArchiveFactory inner, CancellationTokenSource cancel) : IArchiveFactory
+    {
+        public IArchiveReader OpenRead(Stream input) { cancel.Cancel(); return inner.OpenRead(input); }
+        public IArchiveWriter OpenWrite(Stream output) => inner.OpenWrite(output);
+    }
+
+    /// <summary>
+    /// A file where the building folder goes, the same when the caller cancels once the archive
+    /// is opened, or an entry leading out of the data folder.
+    /// </summary>
+    [Theory]
+    [InlineData("RendaLia/Building", false)]
+    [InlineData("RendaLia/Building", true)]
+    [InlineData("RendaLia/../outside.txt", false)]
+    public async Task FailedRestoreRollsBackToTheNewestPreRestoreBackup(string entry, bool cancelled)
     {
         await AddWingAsync();
         var building = Shape(_main.Configuration);
@@ -326,13 +351,19 @@ public sealed class ImportExportServerTests : IAsyncLifetime
             using (var zip = new ZipArchive(broken, ZipArchiveMode.Create, true))
             {
                 zip.CreateEntry($"RendaLia/Building/{ConfigurationContext.FileName}");
-                zip.CreateEntry("RendaLia/Building");
+                zip.CreateEntry(entry);
             }
 
             var upload = await UploadAsync(broken.ToArray());
-            var error = await Assert.ThrowsAsync<UserFacingException>(() => Get<IConfigurationRestoreService>().RestoreFromUploadAsync(upload, true, default));
+            using var cancel = new CancellationTokenSource();
+            var restore = cancelled
+                ? new ConfigurationRestoreService(Get<IAppPaths>(), Get<IFileSystem>(), _main, Get<IConfigurationFileValidator>(),
+                    new CancellingArchiveFactory(Get<IArchiveFactory>(), cancel), Get<IArchiveExtractionService>(), Get<IUploadStorageService>())
+                : Get<IConfigurationRestoreService>();
+            var error = await Assert.ThrowsAsync<UserFacingException>(() => restore.RestoreFromUploadAsync(upload, true, cancel.Token));
             Assert.Equal("Restore failed. Rollback restored successfully.", error.Message);
             Assert.Equal(building, Shape(_main.Configuration));
+            Assert.False(File.Exists(Path.Combine(Program.AppDataDir, "..", "outside.txt")));
         }
         finally
         {

@@ -44,7 +44,7 @@ public sealed class ArchiveExtractionService : IArchiveExtractionService
 				.Substring(Normalize(sourceFolderPath).Length)
 				.TrimStart('/');
 
-			var targetPath = Path.Combine(targetFolderPath, relative.Replace('/', Path.DirectorySeparatorChar));
+			var targetPath = CombineInside(targetFolderPath, relative.Replace('/', Path.DirectorySeparatorChar));
 
 			fileSystem.CreateDirectory(Path.GetDirectoryName(targetPath)!);
 
@@ -60,11 +60,27 @@ public sealed class ArchiveExtractionService : IArchiveExtractionService
 		foreach (var entryPath in entries)
 		{
 			ct.ThrowIfCancellationRequested();
-			var targetPath = Path.Combine(targetFolder, entryPath.Replace('/',Path.DirectorySeparatorChar));
+			var targetPath = CombineInside(targetFolder, entryPath.Replace('/',Path.DirectorySeparatorChar));
 			await ExtractFileAsync(archive, fileSystem, entryPath, targetPath, ct);
 		}
 	}
 
 	private static string Normalize(string path)
 		=> path.Replace('\\', '/').TrimEnd('/') + "/";
+
+	/// <summary>
+	/// The full path of an entry below the folder; an entry that leads out of it (parent
+	/// segments or a rooted name) makes the archive invalid.
+	/// </summary>
+	private static string CombineInside(string folder, string relative)
+	{
+		var root = Path.GetFullPath(folder).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+		var path = Path.GetFullPath(Path.Combine(root, relative));
+		if (!path.StartsWith(root, StringComparison.Ordinal))
+		{
+			throw new InvalidDataException($"Archive entry leads outside its folder: {relative}");
+		}
+
+		return path;
+	}
 }

@@ -98,15 +98,17 @@ namespace RendaLia.Web.Services.Configuration
             }
             catch (Exception ex)
             {
+                // The recovery runs to its end even when the restore was cancelled, so it does
+                // not take the caller's token.
                 if (string.IsNullOrEmpty(rollbackBackupPath))
                 {
                     OutputHelper.Warning("Restore failed — no backup was created, starting with a fresh configuration");
-                    await RecoverWithFreshConfigurationAsync(ex, ct);
+                    await RecoverWithFreshConfigurationAsync(ex, CancellationToken.None);
                 }
                 else
                 {
                     OutputHelper.Warning("Restore failed — attempting rollback");
-                    await TryRollbackAsync(rollbackBackupPath, ex, ct);
+                    await TryRollbackAsync(rollbackBackupPath, ex, CancellationToken.None);
                 }
             }
         }
