@@ -280,10 +280,14 @@ namespace RendaLia.Web.Services.Configuration
             // The snapshot here runs without the safety check that is used for the configuration
             // and log databases.
             var tempDb = await CreateDatabaseCopyAsync(sourceFile, "data_log", false, ct);
-            await archive.WriteFileAsync(entryName, tempDb, ct);
-            // The temp copy is deleted only after a successful write. If the write throws, the
-            // file is left behind in the temp folder.
-            _fileSystem.SafeDeleteFile(tempDb);
+            try
+            {
+                await archive.WriteFileAsync(entryName, tempDb, ct);
+            }
+            finally
+            {
+                _fileSystem.SafeDeleteFile(tempDb);
+            }
         }
 
         private async Task WriteBackupToFileAsync(string filePath, BackupType backupType, string comment, CancellationToken ct)
