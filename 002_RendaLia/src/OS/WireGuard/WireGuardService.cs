@@ -28,6 +28,7 @@ internal sealed class WireGuardService : BackgroundService, IWireGuardConnection
     private static readonly TimeSpan _firstSyncRetryInterval = TimeSpan.FromMinutes(5);
     private static readonly IPNetwork _fallbackPeerNetwork = new(IPAddress.Parse("100.80.0.1"), 32);
     private readonly SemaphoreSlim _licenseChangedSignal;
+    private readonly List<IPNetwork> _trustedPeerNetworks = new();
     private HardwareInfo _hardwareInfo;
     private ITrustedNetworkService _trustedNetworkService;
     private string _serverPublicKey;
@@ -109,7 +110,7 @@ internal sealed class WireGuardService : BackgroundService, IWireGuardConnection
         finally {
             Volatile.Write(ref _serverPublicKey, null);
             SetConnected(false);
-            _trustedNetworkService.Distrust(_fallbackPeerNetwork);
+            DistrustRemotePeer();
         }
     }
 
@@ -121,16 +122,18 @@ internal sealed class WireGuardService : BackgroundService, IWireGuardConnection
         using var maintenanceTimer = new PeriodicTimer(_maintenanceInterval);
         while (true) {
             if (!ShouldRunWireGuard()) {
-                // Clear the key and connection state before disabling, so IsConnected reads false
-                // while the tunnel is being torn down.
+                // Clear the key, connection state and peer trust before disabling, so IsConnected
+                // reads false while the tunnel is being torn down.
                 Volatile.Write(ref _serverPublicKey, null);
                 SetConnected(false);
+                DistrustRemotePeer();
 
                 await TryDisableWireGuardAsync(wireGuard, stoppingToken);
                 await WaitUntilWireGuardShouldRunAsync(stoppingToken);
 
-                // After re-enabling, sync immediately and restart the port-change countdown and
-                // error de-duplication as if freshly started.
+                // After re-enabling, trust the fallback address, sync immediately and restart the
+                // port-change countdown and error de-duplication as if freshly started.
+                _trustedNetworkService.Trust(_fallbackPeerNetwork);
                 nextApiCallAt = DateTimeOffset.MinValue;
                 nextListenPortChangeAt = DateTimeOffset.UtcNow.Add(_listenPortChangeInterval);
                 _lastSyncError = null;
@@ -233,11 +236,23 @@ internal sealed class WireGuardService : BackgroundService, IWireGuardConnection
 
         // The fallback address is distrusted only once at least one parsed network exists, so the
         // peer never loses trust because of an unparsable AllowedIps value. Networks trusted by
-        // earlier syncs are not distrusted here.
+        // earlier syncs are not distrusted here, only when the tunnel is disabled.
         _trustedNetworkService.Distrust(_fallbackPeerNetwork);
         foreach (IPNetwork network in networks) {
             _trustedNetworkService.Trust(network);
+            if (!_trustedPeerNetworks.Exists(trusted => trusted.PrefixLength == network.PrefixLength && trusted.Prefix.Equals(network.Prefix))) {
+                _trustedPeerNetworks.Add(network);
+            }
         }
+    }
+
+    private void DistrustRemotePeer() {
+        _trustedNetworkService.Distrust(_fallbackPeerNetwork);
+        foreach (IPNetwork network in _trustedPeerNetworks) {
+            _trustedNetworkService.Distrust(network);
+        }
+
+        _trustedPeerNetworks.Clear();
     }
 
     private async Task RefreshConnectionStatusAsync(IWireGuard wireGuard, DateTimeOffset currentTime) {
