@@ -86,7 +86,7 @@ public class UpdatesHandler
         }
         catch (Exception)
         {
-            return new UpdateData();
+            return UpdateData;
         }
     }
 
@@ -182,7 +182,7 @@ public class UpdatesHandler
 
             Instance.RendaLiaInstance.Server.LogDeviceMessage(MessageType.Information, "BOSCommon", "Server",
                 "[RunningServerUpdate]");
-            if (await UpdateFileNotCorruptedAsync())
+            if (await UpdateFileNotCorruptedAsync(filePath))
             {
                 await Instance.RendaLiaInstance.Server.StopAsync();
                 UpdateNow(version, filePath);
@@ -198,15 +198,12 @@ public class UpdatesHandler
         }
     }
 
-    private static async Task<bool> UpdateFileNotCorruptedAsync()
+    private static async Task<bool> UpdateFileNotCorruptedAsync(string fileName)
     {
         if (RuntimeInformation.IsOSPlatform(OSPlatform.Linux))
         {
             string serverDir = Instance.RendaLiaInstance.Server.GetServerDir();
-            string appDataDir = Instance.RendaLiaInstance.Server.GetAppDataDir();
             OutputHelper.Console("Checking update file.");
-            string text = RuntimeInformation.ProcessArchitecture.ToString().ToLower();
-            string fileName = Path.Combine(appDataDir, "Update", "bos-server-linux-" + text + ".tar.gz");
             Process process = new Process();
             process.StartInfo = new ProcessStartInfo
             {
@@ -252,11 +249,16 @@ public class UpdatesHandler
             using (Process process = Process.Start(startInfo))
             {
                 process.WaitForExit();
+                if (process.ExitCode != 0)
+                {
+                    throw new InvalidOperationException("Extracting the update failed with exit code " + process.ExitCode + ".");
+                }
             }
 
             Directory.Delete("/opt/RendaLia", true);
             Directory.CreateSymbolicLink("/opt/RendaLia", text);
-            if (SemanticVersion.Parse(newVersion).Minor > Instance.GlobalVariables.InformationalVersion.Minor)
+            SemanticVersion parsedVersion = SemanticVersion.Parse(newVersion);
+            if (new Version(parsedVersion.Major, parsedVersion.Minor) > new Version(Instance.GlobalVariables.InformationalVersion.Major, Instance.GlobalVariables.InformationalVersion.Minor))
             {
                 DeleteLeftoverVersions(new List<string>
                 {
