@@ -19,7 +19,7 @@ public static class Update411To412
 {
     /// <summary>
     /// Prepares a Linux 4.11 installation for running 4.12: disables and stops the bOS Watchdog, and configures
-    /// passwordless sudo.
+    /// passwordless sudo for restarting the server.
     /// </summary>
     [SupportedOSPlatform("linux")]
     public static async Task PrepareLinuxAsync(CancellationToken ct)
@@ -125,8 +125,7 @@ public static class Update411To412
         var items = new List<BlocklistItem>();
         await using (var ctx = new DbContext(options))
         {
-            // The whole table is buffered before anything is written, so the source file can be
-            // dropped before the target save.
+            // The whole table is buffered before anything is written.
             await foreach (var logItem in ctx.Database.SqlQueryRaw<BOSCommon.Security.Data.BruteForceLog>(
                                "SELECT * FROM BruteForceLogs").AsAsyncEnumerable().WithCancellation(token))
             {
@@ -137,15 +136,14 @@ public static class Update411To412
                 });
             }
 
-            // The old data is dropped before the copied rows are saved. If SaveChanges then fails,
-            // those rows are lost.
-            await ctx.Database.EnsureDeletedAsync(token);
-        }
+            await using (var context = await configurationContextFactory.CreateDbContextAsync(token))
+            {
+                await context.Blocklist.AddRangeAsync(items, token);
+                await context.SaveChangesAsync(token);
+            }
 
-        await using (var context = await configurationContextFactory.CreateDbContextAsync(token))
-        {
-            await context.Blocklist.AddRangeAsync(items, token);
-            await context.SaveChangesAsync(token);
+            // The old data is dropped only once the copied rows are saved, so a failed save keeps it.
+            await ctx.Database.EnsureDeletedAsync(token);
         }
 
         // Also removes the file in case EnsureDeleted left it behind. Delete does nothing when the
@@ -166,7 +164,7 @@ public static class Update411To412
     }
 
     /// <summary>
-    /// Allows the comfort user to sudo without a password, so this program and others like it can use it.
+    /// Allows the comfort user to restart the server with sudo without a password, as its shell's bos-restart does.
     /// </summary>
     [SupportedOSPlatform("linux")]
     private static async Task ConfigurePasswordlessSudoAsync(CancellationToken ct)
@@ -175,7 +173,7 @@ public static class Update411To412
         string path = $"/etc/sudoers.d/90-{user}-nopasswd";
         try
         {
-            await File.WriteAllTextAsync(path, $"{user} ALL=(ALL:ALL) NOPASSWD: ALL\n", ct);
+            await File.WriteAllTextAsync(path, $"{user} ALL=(root) NOPASSWD: /usr/bin/systemctl restart bos\n", ct);
             // Mode 0440, since sudo ignores drop-in files that are writable.
             File.SetUnixFileMode(path, UnixFileMode.UserRead | UnixFileMode.GroupRead); // 440
         }
