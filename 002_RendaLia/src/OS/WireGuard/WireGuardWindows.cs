@@ -4,6 +4,8 @@ using BOSCommon.Helpers;
 using BOSCommon.Helpers.Hardware;
 using BOSCommon.Log.Common;
 using System.Runtime.InteropServices;
+using System.Security.AccessControl;
+using System.Security.Principal;
 
 namespace RendaLia.OS.WireGuard;
 
@@ -98,6 +100,16 @@ internal sealed class WireGuardWindows : IWireGuard
     public async Task<bool> EnsureKeysAsync()
     {
         Directory.CreateDirectory(_wireGuardDir);
+        // The keys and the configuration are kept from local users: only SYSTEM and administrators
+        // get access, instead of the rights the shared application data folder hands down.
+        DirectorySecurity security = new();
+        security.SetAccessRuleProtection(true, false);
+        foreach (WellKnownSidType sid in new[] { WellKnownSidType.LocalSystemSid, WellKnownSidType.BuiltinAdministratorsSid })
+        {
+            security.AddAccessRule(new FileSystemAccessRule(new SecurityIdentifier(sid, null), FileSystemRights.FullControl,
+                InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit, PropagationFlags.None, AccessControlType.Allow));
+        }
+        new DirectoryInfo(_wireGuardDir).SetAccessControl(security);
         if (HasLoadedKeys())
         {
             return true;
