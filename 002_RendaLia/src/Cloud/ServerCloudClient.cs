@@ -68,9 +68,10 @@ namespace RendaLia.Cloud
            
             var query = queryString.ToString();
 
-            // Blocks on .Result, so a failure surfaces as AggregateException, and any status code
-            // is parsed as if it held UpdateData.
+            // Blocks on .Result, so a failure surfaces as AggregateException; an error status
+            // throws HttpRequestException instead of being parsed as UpdateData.
             var result1 = HttpClient.GetAsync("GetUpdates?" + query).Result;
+            result1.EnsureSuccessStatusCode();
             var resultData = result1.Content.ReadAsStringAsync().Result;
             var res = (UpdateData) ResultToObject(resultData, typeof(UpdateData));
             return res;

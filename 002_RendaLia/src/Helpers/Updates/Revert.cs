@@ -240,7 +240,7 @@ public static class Revert
         {
             // A failure anywhere before the detach lands here, and the server keeps running 4.12.
             BOSCommon.Helpers.Instance.RendaLiaInstance.Server.LogDeviceMessage(
-                BOSCommon.Log.Common.MessageType.Information, "BOSCommon", "Server", "[ErrorReceivingServerUpdate]", ex);
+                BOSCommon.Log.Common.MessageType.Error, "BOSCommon", "Server", "[ErrorReceivingServerUpdate]", ex);
         }
     }
 
