@@ -1,5 +1,6 @@
 using System.Net;
 using System.Runtime.InteropServices;
+using BOSCloud.Data;
 using BOSCommon.Data;
 using BOSCommon.Dtos;
 using BOSCommon.Helpers.Hardware;
@@ -109,6 +110,12 @@ public class CloudTests : IClassFixture<CloudStandInFixture>
         var building = (Building)_server.Configuration.NodeObject;
         Assert.Equal(GlobalVariables.GetBosBuildVersionString(), building.UpdateVersion);
         Assert.EndsWith("/p.tar.gz", building.UpdateUrl);
+
+        // A refresh the cloud fails keeps the update it gave before.
+        _server.Cloud = new PeerOnlyCloud();
+        await handler.StartAsync();
+        handler.Stop();
+        Assert.Equal(GlobalVariables.GetBosBuildVersionString(), building.UpdateVersion);
     }
 
     [Fact]
@@ -153,6 +160,21 @@ public class CloudTests : IClassFixture<CloudStandInFixture>
         Assert.DoesNotContain(options.Value.KnownNetworks, n => n.Prefix.Equals(IPAddress.Parse("100.80.0.1")));
         Assert.False(service.IsConnected);
         await service.StopAsync(default);
+    }
+
+    [Fact]
+    public async Task StoppingRemoteAccessDistrustsThePeerNetworksASyncTrusted()
+    {
+        var options = Options.Create(new ForwardedHeadersOptions());
+        var service = new WireGuardService(new HardwareInfo(), new TrustedNetworkService(options));
+        _server.Cloud = new PeerOnlyCloud();
+
+        await service.SyncConfigurationAsync(new FakeWireGuard(), default);
+        Assert.Contains(options.Value.KnownNetworks, n => n.Prefix.Equals(IPAddress.Parse("100.80.0.0")));
+
+        await service.StartAsync(default);
+        await service.StopAsync(default);
+        Assert.DoesNotContain(options.Value.KnownNetworks, n => n.Prefix.Equals(IPAddress.Parse("100.80.0.0")));
     }
 
     [Fact]
@@ -227,6 +249,28 @@ public class CloudTests : IClassFixture<CloudStandInFixture>
         Assert.False(WireGuardConnectionHelper.IsConnected(output, "serverKey=", now.AddMinutes(10), maxAge));
         Assert.False(WireGuardConnectionHelper.IsConnected("serverKey=\t0\n", "serverKey=", now, maxAge));
         Assert.False(WireGuardConnectionHelper.IsConnected(output, "missingKey=", now, maxAge));
+    }
+
+    /// <summary>A cloud that gives peer settings and fails every update request.</summary>
+    private sealed class PeerOnlyCloud : ICloud
+    {
+        public Task<string?> GetWireGuardWindowsInstallUrlAsync(string architecture) => throw new NotSupportedException();
+        public Task<WireGuardPeerSettingsResponse> GetWireGuardPeerSettingsAsync(string key)
+            => Task.FromResult(new WireGuardPeerSettingsResponse { ServerPublicKey = "server", AllowedIps = "100.80.0.0/16" });
+        public Task<UpdateData> GetUpdatesSemanticVersion(string type) => throw new HttpRequestException("down");
+    }
+
+    private sealed class FakeWireGuard : IWireGuard
+    {
+        public string PublicKey => "key";
+        public bool IsInstalled() => true;
+        public Task InstallAsync() => Task.CompletedTask;
+        public Task<bool> EnsureKeysAsync() => Task.FromResult(true);
+        public Task ApplyConfigAsync(WireGuardPeerSettingsResponse settings) => Task.CompletedTask;
+        public Task<bool> EnsureInterfaceUpAsync() => Task.FromResult(true);
+        public Task<bool> IsConnectedAsync(string key, DateTimeOffset now, TimeSpan maxAge) => Task.FromResult(false);
+        public Task ChangeListenPortAsync() => Task.CompletedTask;
+        public Task DisableAsync() => Task.CompletedTask;
     }
 
     private sealed class StatusHandler(HttpStatusCode status) : HttpMessageHandler
