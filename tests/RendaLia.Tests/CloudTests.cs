@@ -172,7 +172,9 @@ public class CloudTests : IClassFixture<CloudStandInFixture>
         await service.SyncConfigurationAsync(new FakeWireGuard(), default);
         Assert.Contains(options.Value.KnownNetworks, n => n.Prefix.Equals(IPAddress.Parse("100.80.0.0")));
 
+        // Stopped while it waits for a licence.
         await service.StartAsync(default);
+        await Task.Delay(500);
         await service.StopAsync(default);
         Assert.DoesNotContain(options.Value.KnownNetworks, n => n.Prefix.Equals(IPAddress.Parse("100.80.0.0")));
     }
