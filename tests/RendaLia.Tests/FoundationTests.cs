@@ -33,7 +33,8 @@ public class FoundationTests
     [Fact]
     public void ForwardedHeadersAreTrustedOnlyFromLoopback()
     {
-        Assert.Equal(IPAddress.Parse("203.0.113.7"), ContextHelpers.GetIpFromContext(Request("127.0.0.1", "203.0.113.7, 10.0.0.1")));
+        // The entry the local proxy appended counts, not the one the client sent.
+        Assert.Equal(IPAddress.Parse("10.0.0.1"), ContextHelpers.GetIpFromContext(Request("127.0.0.1", "203.0.113.7, 10.0.0.1")));
         Assert.Equal(IPAddress.Parse("198.51.100.2"), ContextHelpers.GetIpFromContext(Request("198.51.100.2", "203.0.113.7")));
         // An unparsable forwarded value falls back to the connection address.
         Assert.Equal(IPAddress.Loopback, ContextHelpers.GetIpFromContext(Request("127.0.0.1", "not-an-ip")));

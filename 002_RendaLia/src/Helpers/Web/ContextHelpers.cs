@@ -28,7 +28,9 @@ public static class ContextHelpers
 
             if (!string.IsNullOrWhiteSpace(forwarded))
             {
-                var ip = forwarded.Split(',')[0].Trim();
+                // The last entry is the one the local proxy appended; earlier ones are the
+                // client's own.
+                var ip = forwarded.Split(',')[^1].Trim();
                 // An unparsable forwarded value falls through to the connection address rather
                 // than failing.
                 if (IPAddress.TryParse(ip, out var parsed))
