@@ -180,6 +180,14 @@ public sealed class ServerCoreTests(ProgramHostFixture host) : IClassFixture<Pro
     }
 
     [Fact]
+    public async Task SmartHomeEndpointsAnswerCallersWithoutCredentialsWith401()
+    {
+        using var client = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{Program.HttpPort}/") };
+        foreach (var path in new[] { "api/google/SmartHome", "api/Alexa/AlexaV3" })
+            Assert.Equal(HttpStatusCode.Unauthorized, (await client.PostAsync(path, new StringContent("{}"))).StatusCode);
+    }
+
+    [Fact]
     public void ToggleMessagingFlipsTheFlagAndReportsWhetherMessagingIsOn()
     {
         bool prevented = GlobalFlags.PreventMessaging;

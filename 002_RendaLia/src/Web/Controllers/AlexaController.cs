@@ -1,4 +1,5 @@
 using System;
+using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Logging;
@@ -44,6 +45,7 @@ namespace RendaLia.Web.Controllers
             }
         }
 
+        [Authorize(AuthenticationSchemes = "RPCAuthentication")]
         [HttpPost("AlexaV3")]
         public async Task<IActionResult> AlexaV3Async()
         {

@@ -8,6 +8,7 @@ using BOSCommon.Log.Data;
 using BOSGoogleSmartHome;
 using BOSGoogleSmartHome.Common;
 using RendaLia.Helpers.Data;
+using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Newtonsoft.Json;
@@ -35,6 +36,7 @@ public class GoogleHomeController : ControllerBase
         }
     }
 
+    [Authorize(AuthenticationSchemes = "RPCAuthentication")]
     [HttpPost("SmartHome")]
     public async Task<IActionResult> SmartHomeAsync()
     {
