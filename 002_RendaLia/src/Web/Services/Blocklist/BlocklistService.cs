@@ -155,21 +155,24 @@ namespace RendaLia.Web.Services.Blocklist
         {
             IPAddress normalizedIp = Normalize(ip);
             uint attempt;
-            // Without a lock, concurrent calls for one address can both read the same count and
-            // write back the same decrement, so one failure may go uncounted.
-            if (_failedAttempts
-                .TryGetValue(normalizedIp, out (uint Attempt, DateTime TimeStampUtc) failed)
-                && DateTime.UtcNow - failed.TimeStampUtc < FailedAttemptWindow)
+            // The lock keeps the read and the write of a count together, so concurrent failures
+            // for one address are each counted.
+            lock (_failedAttempts)
             {
-                // Decrease the remaining attempts
-                attempt = failed.Attempt - 1;
-                _failedAttempts[normalizedIp] = (attempt, failed.TimeStampUtc);
-            }
-            else
-            {
-                // Start a new count
-                attempt = FailedAttemptMaxCount;
-                _failedAttempts[normalizedIp] = (attempt, DateTime.UtcNow);
+                if (_failedAttempts
+                    .TryGetValue(normalizedIp, out (uint Attempt, DateTime TimeStampUtc) failed)
+                    && DateTime.UtcNow - failed.TimeStampUtc < FailedAttemptWindow)
+                {
+                    // Decrease the remaining attempts
+                    attempt = failed.Attempt - 1;
+                    _failedAttempts[normalizedIp] = (attempt, failed.TimeStampUtc);
+                }
+                else
+                {
+                    // Start a new count
+                    attempt = FailedAttemptMaxCount;
+                    _failedAttempts[normalizedIp] = (attempt, DateTime.UtcNow);
+                }
             }
 
             // Only exactly 0 blocks. The entry is not reset here, so a further failure in the same
