@@ -72,7 +72,7 @@ namespace RendaLia.Web.Authentication
                     // attack logged.
                     if (await _blocklistService.RecordFailedAttemptAsync(ip))
                     {
-                        _server.LogConfigMessage(AdminLogSourceType.Network, "Attack", $"Brute force attack {ip.MapToIPv4()}.");
+                        _server.LogConfigMessage(AdminLogSourceType.Network, "Attack", $"Brute force attack {ip}.");
                     }
                     return AuthenticateResult.Fail("Invalid Username or Password");
                 }
