@@ -121,22 +121,19 @@ namespace RendaLia.Web.Authentication
         }
 
         /// <summary>
-        /// Throws while the configuration exists but its users host is not loaded yet, so logins
-        /// during startup fail loudly instead of matching nobody.
+        /// Throws while the configuration or its users host is not loaded yet, so logins during
+        /// startup fail loudly instead of matching nobody.
         /// </summary>
         private IEnumerable<User> GetUsersFromMemory()
         {
             var configuration = BOSCommon.Helpers.Instance.RendaLiaInstance.Server.Configuration;
-            if(configuration != null)
-            {              
-                if(configuration.UsersHost == null)
-                {
-                    throw new InvalidOperationException("Login is not available during startup.");
-                }
+            if(configuration?.UsersHost == null)
+            {
+                throw new InvalidOperationException("Login is not available during startup.");
             }
         
             // Entries whose node object is not a User come through as null.
-            return BOSCommon.Helpers.Instance.RendaLiaInstance.Server.Configuration.UsersHost
+            return configuration.UsersHost
                             .GetChildrenOfType<User>().Select(x => x.NodeObject as User)!;
         }
     }
