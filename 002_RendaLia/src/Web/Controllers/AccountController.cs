@@ -75,7 +75,7 @@ public class AccountController : ControllerBase
         if (isBruteForceAttack)
         {
             _serverMain.LogConfigMessage(AdminLogSourceType.Attack, "Attack",
-                $"Brute force attack {ip.MapToIPv4()}.");
+                $"Brute force attack {ip}.");
         }
 
         return Unauthorized(new { Message = "Invalid credentials" });
