@@ -339,4 +339,18 @@ public sealed class ImportExportServerTests : IAsyncLifetime
             File.Delete(preRestore);
         }
     }
+
+    [Fact]
+    public async Task UploadedBuildingOfAnotherInstallationLeavesItsUserWithoutPassword()
+    {
+        var export = new MemoryStream();
+        await Get<IConfigurationExportService>().WriteExportAsync(_main.Configuration.Id!.Value, "", false, export, default);
+        // On a new building the exported one is another installation's.
+        await _main.StopConfigurationAsync();
+        await _main.ClearConfigurationDirectoryAsync(default);
+        await _main.StartConfigurationAsync();
+
+        await Get<IConfigurationImportService>().UploadFromUploadAsync(await UploadAsync(export.ToArray()));
+        Assert.Null(((User)_main.Configuration.GetNode("General\\Users\\User").NodeObject).Password);
+    }
 }

@@ -181,8 +181,8 @@ namespace RendaLia.Web.Services.Configuration
             {
                 importData = await _dataLoader.LoadAsync(archive, 1, null, ct);
 
-                // A configuration with a different GUID comes from another installation. Its users
-                // get a fixed password so they can log in here.
+                // A configuration with a different GUID comes from another installation. Its users'
+                // passwords are cleared, as a new building's user has none yet.
                 if (currentConfigurationGuid != importData.SourceNode.Guid)
                     ResetPasswords(importData.SourceNode);
 
@@ -369,8 +369,8 @@ namespace RendaLia.Web.Services.Configuration
         }
 
         /// <summary>
-        /// Gives every User under the node the same fixed password. Nodes that match the type
-        /// string but hold no User object are skipped.
+        /// Clears the password of every User under the node, as a new building's user has none.
+        /// Nodes that match the type string but hold no User object are skipped.
         /// </summary>
         private void ResetPasswords(NodeHost sourceNode)
         {
@@ -378,7 +378,7 @@ namespace RendaLia.Web.Services.Configuration
             foreach (var user in users)
             {
                 if (user.NodeObject is User userObj)
-                    userObj.SetPasswordFromUnhashed("Pass");
+                    userObj.SetPasswordFromHashed(null);
             }
         }
 
