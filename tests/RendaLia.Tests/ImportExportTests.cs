@@ -353,4 +353,20 @@ public sealed class ImportExportServerTests : IAsyncLifetime
         await Get<IConfigurationImportService>().UploadFromUploadAsync(await UploadAsync(export.ToArray()));
         Assert.Null(((User)_main.Configuration.GetNode("General\\Users\\User").NodeObject).Password);
     }
+
+    [Fact]
+    public async Task FailedUploadOfAFileThatIsNoConfigurationKeepsTheBuilding()
+    {
+        await AddWingAsync();
+        var building = Shape(_main.Configuration);
+        var noNodes = new MemoryStream();
+        using (var zip = new ZipArchive(noNodes, ZipArchiveMode.Create, true))
+            using (var writer = new StreamWriter(zip.CreateEntry("Export/nodes.json").Open()))
+                writer.Write("[]");
+
+        var import = Get<IConfigurationImportService>();
+        await Assert.ThrowsAsync<UserFacingException>(async () => await import.UploadLegacyFromUploadAsync(await UploadAsync("no configuration"u8.ToArray())));
+        await Assert.ThrowsAsync<UserFacingException>(async () => await import.UploadFromUploadAsync(await UploadAsync(noNodes.ToArray())));
+        Assert.Equal(building, Shape(_main.Configuration));
+    }
 }

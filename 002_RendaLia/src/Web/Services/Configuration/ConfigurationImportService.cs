@@ -173,6 +173,7 @@ namespace RendaLia.Web.Services.Configuration
             // Captured before the stop, so the incoming GUID is compared with what was running.
             var currentConfigurationGuid = _rendaLia.Configuration.Guid;
             var uploadSucceeded = false;
+            var cleared = false;
             ImportData? importData = null;
 
             await _rendaLia.StopConfigurationAsync();
@@ -186,8 +187,9 @@ namespace RendaLia.Web.Services.Configuration
                 if (currentConfigurationGuid != importData.SourceNode.Guid)
                     ResetPasswords(importData.SourceNode);
 
-                // The directory is cleared only after the archive data has loaded. A load failure
-                // still goes to HandleFailedUploadAsync, which clears the directory as well.
+                // The directory is cleared only after the archive data has loaded. After a load
+                // failure HandleFailedUploadAsync leaves it as it was.
+                cleared = true;
                 await _rendaLia.ClearConfigurationDirectoryAsync(ct);
 
                 await _rendaLia.UploadConfigurationAsync(importData.SourceNode, ct);
@@ -205,12 +207,12 @@ namespace RendaLia.Web.Services.Configuration
             {
                 // Always throws, so the success flag stays false and value processing below is
                 // skipped.
-                await HandleFailedUploadAsync(ex, ct);
+                await HandleFailedUploadAsync(ex, cleared, ct);
             }
             finally
             {
-                // Runs after a success or after HandleFailedUploadAsync throws. After a failure,
-                // the server starts on the cleared directory.
+                // Runs after a success or after HandleFailedUploadAsync throws. After a failure
+                // past the clear, the server starts on the cleared directory.
                 await _rendaLia.StartConfigurationAsync();
             }
 
@@ -269,6 +271,7 @@ namespace RendaLia.Web.Services.Configuration
             }
 
             var currentConfigurationGuid = _rendaLia.Configuration.Guid;
+            var cleared = false;
 
             await _rendaLia.StopConfigurationAsync();
 
@@ -297,6 +300,7 @@ namespace RendaLia.Web.Services.Configuration
 
                 // Unlike UploadAsync, the directory is cleared only after the legacy file has been
                 // parsed.
+                cleared = true;
                 await _rendaLia.ClearConfigurationDirectoryAsync(ct);
 
                 if (currentConfigurationGuid != configuration.Guid)
@@ -315,7 +319,7 @@ namespace RendaLia.Web.Services.Configuration
             }
             catch (Exception ex)
             {
-                await HandleFailedUploadAsync(ex, ct);
+                await HandleFailedUploadAsync(ex, cleared, ct);
             }
             finally
             {
@@ -346,12 +350,16 @@ namespace RendaLia.Web.Services.Configuration
         }
 
         /// <summary>
-        /// Always throws. If the cleanup succeeds, the original error is wrapped. If the cleanup
+        /// Always throws. Before the directory was cleared nothing was replaced, so it is left as
+        /// it was. If the cleanup succeeds, the original error is wrapped. If the cleanup
         /// also fails, both errors are wrapped in an AggregateException and the caller is warned
         /// that the state may be inconsistent.
         /// </summary>
-        private async Task HandleFailedUploadAsync(Exception originalEx, CancellationToken ct)
+        private async Task HandleFailedUploadAsync(Exception originalEx, bool cleared, CancellationToken ct)
         {
+            if (!cleared)
+                throw new UserFacingException("Upload failed. The configuration is unchanged.", originalEx);
+
             try
             {
                 await _rendaLia.ClearConfigurationDirectoryAsync(ct);
