@@ -369,4 +369,43 @@ public sealed class ImportExportServerTests : IAsyncLifetime
         await Assert.ThrowsAsync<UserFacingException>(async () => await import.UploadFromUploadAsync(await UploadAsync(noNodes.ToArray())));
         Assert.Equal(building, Shape(_main.Configuration));
     }
+
+    /// <summary>
+    /// A node that runs a container.
+    /// </summary>
+    public sealed class ContainerNode : NodeBase
+    {
+        public DockerContainerConfig? Container { get; set; }
+    }
+
+    [Fact]
+    public async Task ImportOfAContainerNodeKeepsTheContainerFoldersOfOtherNodes()
+    {
+        var areas = _main.Configuration.GetNode("Areas");
+        var camera = new NodeHost { Name = "Camera", Guid = Guid.NewGuid(), NodeObject = new ContainerNode(), Parent = areas };
+        areas.Nodes.Add(camera);
+        await Get<NodeService>().AddNewNodeAsync(camera, default);
+        var own = Path.Combine(Program.DockerDir, "camera", "setup.yml");
+        var other = Path.Combine(Program.DockerDir, "other", "data.db");
+        try
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(own)!);
+            File.WriteAllText(own, "c");
+            var export = new MemoryStream();
+            await Get<IConfigurationExportService>().WriteExportAsync(camera.Id!.Value, "", false, export, default);
+            // Another node's container writes its data after the export.
+            Directory.CreateDirectory(Path.GetDirectoryName(other)!);
+            File.WriteAllText(other, "o");
+
+            var upload = await UploadAsync(export.ToArray());
+            await Get<IConfigurationImportService>().ImportFromUploadAsync(new ImportFromUploadRequest
+                { UploadId = upload.UploadId, TotalChunks = 1, FileName = "c.ccexport", TargetId = _main.Configuration.GetNode("Tasks").Id!.Value, SourceId = camera.Id!.Value });
+            Assert.Equal("o", File.ReadAllText(other));
+            Assert.Equal("c", File.ReadAllText(own));
+        }
+        finally
+        {
+            Directory.Delete(Program.DockerDir, true);
+        }
+    }
 }

@@ -131,13 +131,13 @@ namespace RendaLia.Web.Services.Configuration
 
             // Container data on disk is replaced only when some imported node type requires
             // Docker. Only a Replace import stops the target first; other actions leave it running
-            // while the container directory is swapped.
+            // while the container folders the archive brings are swapped.
             if (ImportsContainerNode(importData))
             {
                 if (request.ImportAction is ImportActionEnum.Replace)
                     await target.NodeStopAsync();
 
-                await ReplaceContainerDataAsync(archive, ct);
+                await ReplaceContainerDataAsync(archive, ct, onlyArchiveFolders: true);
             }
 
             // The applier returns the node the imported tree now hangs from. Values and files are
@@ -228,14 +228,25 @@ namespace RendaLia.Web.Services.Configuration
         /// <summary>
         /// An archive without a Docker folder leaves the existing container data untouched.
         /// Otherwise the whole directory is deleted first, so no stale files survive alongside the
-        /// extracted ones.
+        /// extracted ones; with <paramref name="onlyArchiveFolders"/> (an import) only the folders
+        /// the archive brings are, as the others hold the container data of other nodes.
         /// </summary>
-        private async Task ReplaceContainerDataAsync(IArchiveReader archive, CancellationToken ct)
+        private async Task ReplaceContainerDataAsync(IArchiveReader archive, CancellationToken ct, bool onlyArchiveFolders = false)
         {
             if (archive.ListAllFiles(ZipFileConstants.DockerDir).Count == 0)
                 return;
 
-            _fileSystem.DeleteDirectory(_appPaths.DockerDir, recursive: true);
+            if (!onlyArchiveFolders)
+                _fileSystem.DeleteDirectory(_appPaths.DockerDir, recursive: true);
+            else
+            {
+                var dockerDir = Path.GetFullPath(_appPaths.DockerDir);
+                // Each entry is "RendaLia/Docker/<folder>/...". A folder leading out of the
+                // container directory is not deleted.
+                foreach (var folder in archive.ListAllFiles(ZipFileConstants.DockerDir).Select(f => Path.GetFullPath(Path.Combine(dockerDir, f.Split('/')[2]))).Distinct())
+                    if (folder.StartsWith(dockerDir + Path.DirectorySeparatorChar, StringComparison.Ordinal))
+                        _fileSystem.DeleteDirectory(folder, recursive: true);
+            }
 
             await _extractionService.ExtractFolderAsync(archive, _fileSystem, ZipFileConstants.DockerDir, _appPaths.DockerDir, [], ct);
         }
