@@ -370,4 +370,73 @@ public sealed class ImportExportServerTests : IAsyncLifetime
             File.Delete(preRestore);
         }
     }
+
+    [Fact]
+    public async Task UploadedBuildingOfAnotherInstallationLeavesItsUserWithoutPassword()
+    {
+        var export = new MemoryStream();
+        await Get<IConfigurationExportService>().WriteExportAsync(_main.Configuration.Id!.Value, "", false, export, default);
+        // On a new building the exported one is another installation's.
+        await _main.StopConfigurationAsync();
+        await _main.ClearConfigurationDirectoryAsync(default);
+        await _main.StartConfigurationAsync();
+
+        await Get<IConfigurationImportService>().UploadFromUploadAsync(await UploadAsync(export.ToArray()));
+        Assert.Null(((User)_main.Configuration.GetNode("General\\Users\\User").NodeObject).Password);
+    }
+
+    [Fact]
+    public async Task FailedUploadOfAFileThatIsNoConfigurationKeepsTheBuilding()
+    {
+        await AddWingAsync();
+        var building = Shape(_main.Configuration);
+        var noNodes = new MemoryStream();
+        using (var zip = new ZipArchive(noNodes, ZipArchiveMode.Create, true))
+            using (var writer = new StreamWriter(zip.CreateEntry("Export/nodes.json").Open()))
+                writer.Write("[]");
+
+        var import = Get<IConfigurationImportService>();
+        await Assert.ThrowsAsync<UserFacingException>(async () => await import.UploadLegacyFromUploadAsync(await UploadAsync("no configuration"u8.ToArray())));
+        await Assert.ThrowsAsync<UserFacingException>(async () => await import.UploadFromUploadAsync(await UploadAsync(noNodes.ToArray())));
+        Assert.Equal(building, Shape(_main.Configuration));
+    }
+
+    /// <summary>
+    /// A node that runs a container.
+    /// </summary>
+    public sealed class ContainerNode : NodeBase
+    {
+        public DockerContainerConfig? Container { get; set; }
+    }
+
+    [Fact]
+    public async Task ImportOfAContainerNodeKeepsTheContainerFoldersOfOtherNodes()
+    {
+        var areas = _main.Configuration.GetNode("Areas");
+        var camera = new NodeHost { Name = "Camera", Guid = Guid.NewGuid(), NodeObject = new ContainerNode(), Parent = areas };
+        areas.Nodes.Add(camera);
+        await Get<NodeService>().AddNewNodeAsync(camera, default);
+        var own = Path.Combine(Program.DockerDir, "camera", "setup.yml");
+        var other = Path.Combine(Program.DockerDir, "other", "data.db");
+        try
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(own)!);
+            File.WriteAllText(own, "c");
+            var export = new MemoryStream();
+            await Get<IConfigurationExportService>().WriteExportAsync(camera.Id!.Value, "", false, export, default);
+            // Another node's container writes its data after the export.
+            Directory.CreateDirectory(Path.GetDirectoryName(other)!);
+            File.WriteAllText(other, "o");
+
+            var upload = await UploadAsync(export.ToArray());
+            await Get<IConfigurationImportService>().ImportFromUploadAsync(new ImportFromUploadRequest
+                { UploadId = upload.UploadId, TotalChunks = 1, FileName = "c.ccexport", TargetId = _main.Configuration.GetNode("Tasks").Id!.Value, SourceId = camera.Id!.Value });
+            Assert.Equal("o", File.ReadAllText(other));
+            Assert.Equal("c", File.ReadAllText(own));
+        }
+        finally
+        {
+            Directory.Delete(Program.DockerDir, true);
+        }
+    }
 }

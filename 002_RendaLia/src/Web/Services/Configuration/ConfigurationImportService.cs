@@ -131,13 +131,13 @@ namespace RendaLia.Web.Services.Configuration
 
             // Container data on disk is replaced only when some imported node type requires
             // Docker. Only a Replace import stops the target first; other actions leave it running
-            // while the container directory is swapped.
+            // while the container folders the archive brings are swapped.
             if (ImportsContainerNode(importData))
             {
                 if (request.ImportAction is ImportActionEnum.Replace)
                     await target.NodeStopAsync();
 
-                await ReplaceContainerDataAsync(archive, ct);
+                await ReplaceContainerDataAsync(archive, ct, onlyArchiveFolders: true);
             }
 
             // The applier returns the node the imported tree now hangs from. Values and files are
@@ -173,6 +173,7 @@ namespace RendaLia.Web.Services.Configuration
             // Captured before the stop, so the incoming GUID is compared with what was running.
             var currentConfigurationGuid = _rendaLia.Configuration.Guid;
             var uploadSucceeded = false;
+            var cleared = false;
             ImportData? importData = null;
 
             await _rendaLia.StopConfigurationAsync();
@@ -181,13 +182,14 @@ namespace RendaLia.Web.Services.Configuration
             {
                 importData = await _dataLoader.LoadAsync(archive, 1, null, ct);
 
-                // A configuration with a different GUID comes from another installation. Its users
-                // get a fixed password so they can log in here.
+                // A configuration with a different GUID comes from another installation. Its users'
+                // passwords are cleared, as a new building's user has none yet.
                 if (currentConfigurationGuid != importData.SourceNode.Guid)
                     ResetPasswords(importData.SourceNode);
 
-                // The directory is cleared only after the archive data has loaded. A load failure
-                // still goes to HandleFailedUploadAsync, which clears the directory as well.
+                // The directory is cleared only after the archive data has loaded. After a load
+                // failure HandleFailedUploadAsync leaves it as it was.
+                cleared = true;
                 await _rendaLia.ClearConfigurationDirectoryAsync(ct);
 
                 await _rendaLia.UploadConfigurationAsync(importData.SourceNode, ct);
@@ -205,12 +207,12 @@ namespace RendaLia.Web.Services.Configuration
             {
                 // Always throws, so the success flag stays false and value processing below is
                 // skipped.
-                await HandleFailedUploadAsync(ex, ct);
+                await HandleFailedUploadAsync(ex, cleared, ct);
             }
             finally
             {
-                // Runs after a success or after HandleFailedUploadAsync throws. After a failure,
-                // the server starts on the cleared directory.
+                // Runs after a success or after HandleFailedUploadAsync throws. After a failure
+                // past the clear, the server starts on the cleared directory.
                 await _rendaLia.StartConfigurationAsync();
             }
 
@@ -226,14 +228,25 @@ namespace RendaLia.Web.Services.Configuration
         /// <summary>
         /// An archive without a Docker folder leaves the existing container data untouched.
         /// Otherwise the whole directory is deleted first, so no stale files survive alongside the
-        /// extracted ones.
+        /// extracted ones; with <paramref name="onlyArchiveFolders"/> (an import) only the folders
+        /// the archive brings are, as the others hold the container data of other nodes.
         /// </summary>
-        private async Task ReplaceContainerDataAsync(IArchiveReader archive, CancellationToken ct)
+        private async Task ReplaceContainerDataAsync(IArchiveReader archive, CancellationToken ct, bool onlyArchiveFolders = false)
         {
             if (archive.ListAllFiles(ZipFileConstants.DockerDir).Count == 0)
                 return;
 
-            _fileSystem.DeleteDirectory(_appPaths.DockerDir, recursive: true);
+            if (!onlyArchiveFolders)
+                _fileSystem.DeleteDirectory(_appPaths.DockerDir, recursive: true);
+            else
+            {
+                var dockerDir = Path.GetFullPath(_appPaths.DockerDir);
+                // Each entry is "RendaLia/Docker/<folder>/...". A folder leading out of the
+                // container directory is not deleted.
+                foreach (var folder in archive.ListAllFiles(ZipFileConstants.DockerDir).Select(f => Path.GetFullPath(Path.Combine(dockerDir, f.Split('/')[2]))).Distinct())
+                    if (folder.StartsWith(dockerDir + Path.DirectorySeparatorChar, StringComparison.Ordinal))
+                        _fileSystem.DeleteDirectory(folder, recursive: true);
+            }
 
             await _extractionService.ExtractFolderAsync(archive, _fileSystem, ZipFileConstants.DockerDir, _appPaths.DockerDir, [], ct);
         }
@@ -269,6 +282,7 @@ namespace RendaLia.Web.Services.Configuration
             }
 
             var currentConfigurationGuid = _rendaLia.Configuration.Guid;
+            var cleared = false;
 
             await _rendaLia.StopConfigurationAsync();
 
@@ -297,6 +311,7 @@ namespace RendaLia.Web.Services.Configuration
 
                 // Unlike UploadAsync, the directory is cleared only after the legacy file has been
                 // parsed.
+                cleared = true;
                 await _rendaLia.ClearConfigurationDirectoryAsync(ct);
 
                 if (currentConfigurationGuid != configuration.Guid)
@@ -315,7 +330,7 @@ namespace RendaLia.Web.Services.Configuration
             }
             catch (Exception ex)
             {
-                await HandleFailedUploadAsync(ex, ct);
+                await HandleFailedUploadAsync(ex, cleared, ct);
             }
             finally
             {
@@ -346,12 +361,16 @@ namespace RendaLia.Web.Services.Configuration
         }
 
         /// <summary>
-        /// Always throws. If the cleanup succeeds, the original error is wrapped. If the cleanup
+        /// Always throws. Before the directory was cleared nothing was replaced, so it is left as
+        /// it was. If the cleanup succeeds, the original error is wrapped. If the cleanup
         /// also fails, both errors are wrapped in an AggregateException and the caller is warned
         /// that the state may be inconsistent.
         /// </summary>
-        private async Task HandleFailedUploadAsync(Exception originalEx, CancellationToken ct)
+        private async Task HandleFailedUploadAsync(Exception originalEx, bool cleared, CancellationToken ct)
         {
+            if (!cleared)
+                throw new UserFacingException("Upload failed. The configuration is unchanged.", originalEx);
+
             try
             {
                 await _rendaLia.ClearConfigurationDirectoryAsync(ct);
@@ -369,8 +388,8 @@ namespace RendaLia.Web.Services.Configuration
         }
 
         /// <summary>
-        /// Gives every User under the node the same fixed password. Nodes that match the type
-        /// string but hold no User object are skipped.
+        /// Clears the password of every User under the node, as a new building's user has none.
+        /// Nodes that match the type string but hold no User object are skipped.
         /// </summary>
         private void ResetPasswords(NodeHost sourceNode)
         {
@@ -378,7 +397,7 @@ namespace RendaLia.Web.Services.Configuration
             foreach (var user in users)
             {
                 if (user.NodeObject is User userObj)
-                    userObj.SetPasswordFromUnhashed("Pass");
+                    userObj.SetPasswordFromHashed(null);
             }
         }
 
