@@ -136,6 +136,61 @@ public sealed class ConfigurationTreeTests : ConfigurationTreeTestBase
         Assert.Equal(stored, (await check.Nodes.SingleAsync(x => x.Id == gadget.Id)).SerializedNodeObject);
     }
 
+    /// <summary>Contexts on the test database; the first <c>Failures</c> calls fail as an unreachable database would.</summary>
+    private sealed class ContextFactory(Func<ConfigurationContext> create, int failures = 0) : IDbContextFactory<ConfigurationContext>
+    {
+        public int Failures = failures;
+        public ConfigurationContext CreateDbContext() => Interlocked.Decrement(ref Failures) >= 0 ? throw new IOException("database unavailable") : create();
+    }
+
+    private static async Task WaitForFailureAsync(ContextFactory factory) { while (factory.Failures > 0) await Task.Delay(20); }
+
+    [Fact]
+    public async Task NodeWriterStoppedInThePauseAfterAFailedFlushStillWritesWhatIsPending()
+    {
+        var root = await LoadAsync();
+        var factory = new ContextFactory(_factory.CreateDbContext, failures: 1);
+        var writer = new NodeObjectWriteService(factory) { WriterConfiguration = new() { TickInterval = TimeSpan.FromMilliseconds(20), ChunkSize = 500 } };
+        writer.MarkDirty(root.Id!.Value, new Building());
+        writer.StartWriter();
+        await WaitForFailureAsync(factory);
+
+        writer.MarkDirty(root.Id!.Value, new Building { BlocklistEnabled = true });
+        await writer.StopWriterAsync();
+        Assert.True(((Building)(await LoadAsync()).NodeObject).BlocklistEnabled);
+    }
+
+    [Fact]
+    public async Task ValueWriterStoppedInThePauseAfterAFailedFlushStillWritesWhatIsPending()
+    {
+        var root = await LoadAsync();
+        var factory = new ContextFactory(_factory.CreateDbContext, failures: 1);
+        var values = new ValueService(factory) { ValueWriterConfiguration = new() { FlushInterval = TimeSpan.FromMilliseconds(20), ChunkSize = 500 } };
+        values.StartWriter();
+        values.WriteValue(root, nameof(Building.LastSeenBlocklistId));
+        await WaitForFailureAsync(factory);
+
+        ((Building)root.NodeObject).LastSeenBlocklistId = 42;
+        values.WriteValue(root, nameof(Building.LastSeenBlocklistId));
+        await values.StopWriterAsync();
+        Assert.Equal(42, ((Building)(await LoadAsync()).NodeObject).LastSeenBlocklistId);
+    }
+
+    [Fact]
+    public async Task ANodeWriteChunkThatFailsLeavesTheLaterChunksToBeWritten()
+    {
+        var root = await LoadAsync();
+        await using (var db = _factory.CreateDbContext())
+            await db.Database.ExecuteSqlRawAsync("CREATE TRIGGER RootRefused BEFORE UPDATE ON Nodes WHEN OLD.ParentId IS NULL BEGIN SELECT RAISE(ABORT, 'refused'); END");
+        var writer = new NodeObjectWriteService(_factory) { WriterConfiguration = new() { ChunkSize = 1 } };
+        writer.MarkDirty(root.Id!.Value, new Building { BlocklistEnabled = true });
+        writer.MarkDirty(root.GetNode(@"General\Users\User")!.Id!.Value, new User { Username = "Anna" });
+
+        await writer.FlushPendingDataAsync();
+        Assert.Equal("Anna", ((User)(await LoadAsync()).GetNode(@"General\Users\User")!.NodeObject).Username);
+        Assert.Equal(1, writer.PendingCount);
+    }
+
     [Fact]
     public async Task MigratedDatabaseHasTheBlocklistThatClearBlocklistEmpties()
     {

@@ -217,7 +217,7 @@ public class NodeObjectWriteService(IDbContextFactory<ConfigurationContext> dbCo
                     {
                         // When this flush fails, the main loop logs the error and waits 10 s
                         // before ticking again. Cancellation during that wait ends the loop
-                        // through the outer path.
+                        // through the final flush below.
                         await this.FlushPendingDataAsync();
                     }
                 }
@@ -231,7 +231,14 @@ public class NodeObjectWriteService(IDbContextFactory<ConfigurationContext> dbCo
                     OutputHelper.Exception(ex, "Error in NodeObject writer service main loop");
 
                     // Wait before retrying to avoid tight error loops
-                    await Task.Delay(TimeSpan.FromSeconds(10), cancellationToken);
+                    try
+                    {
+                        await Task.Delay(TimeSpan.FromSeconds(10), cancellationToken);
+                    }
+                    catch (OperationCanceledException)
+                    {
+                        break;
+                    }
                 }
             }
 
@@ -331,12 +338,15 @@ public class NodeObjectWriteService(IDbContextFactory<ConfigurationContext> dbCo
                 }
                 catch (Exception ex)
                 {
+                    // The context is reused for the next chunk, so the failed chunk's changes are
+                    // detached here and not saved again along with it.
+                    context.ChangeTracker.Clear();
+
                     // Re-queue the entire chunk that failed
                     foreach ((long hostId, NodeBase nodeBase, _) in chunk)
                     {
                         // As with serialization failures, TryAdd keeps any newer object enqueued
-                        // during the flush. The context is reused for the next chunk, so changes
-                        // from a failed chunk that are still tracked may be saved along with it.
+                        // during the flush.
                         _dirtyNodes.TryAdd(hostId, nodeBase);
                     }
                     OutputHelper.Exception(ex, $"NodeObject writer: chunk {offset / Config.ChunkSize + 1} failed - queued for retry");

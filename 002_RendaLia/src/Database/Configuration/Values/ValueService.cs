@@ -200,7 +200,14 @@ public class ValueService : IValueService
             catch (Exception ex)
             {
                 OutputHelper.Exception(ex, "Error in value writer service main loop");
-                await Task.Delay(TimeSpan.FromSeconds(10), cancellationToken);
+                try
+                {
+                    await Task.Delay(TimeSpan.FromSeconds(10), cancellationToken);
+                }
+                catch (OperationCanceledException)
+                {
+                    break;
+                }
             }
         }
 
