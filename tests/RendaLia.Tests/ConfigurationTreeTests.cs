@@ -1,6 +1,7 @@
 using BOSCommon.Data;
 using BOSCommon.Helpers.Hardware;
 using BOSCommon.Helpers.Instance;
+using BOSCommon.Helpers.Serialization;
 using BOSCommon.Interfaces;
 using BOSCommon.Log.Common;
 using BOSCommon.Log.Data;
@@ -189,6 +190,27 @@ public sealed class ConfigurationTreeTests : ConfigurationTreeTestBase
         await writer.FlushPendingDataAsync();
         Assert.Equal("Anna", ((User)(await LoadAsync()).GetNode(@"General\Users\User")!.NodeObject).Username);
         Assert.Equal(1, writer.PendingCount);
+    }
+
+    [Fact]
+    public async Task LegacyConfigurationFileIsKeptUntilItsImportSucceeds()
+    {
+        await using (var db = _factory.CreateDbContext()) await db.Nodes.ExecuteDeleteAsync();
+        var legacy = Path.Combine(Program.BuildingDir, "Configuration.bin");
+        Directory.CreateDirectory(Program.BuildingDir);
+        await File.WriteAllTextAsync(legacy, BosSerializer.Serialize(new NodeHost { Name = "Old", NodeObject = new Building() }));
+        var readOnly = new ContextFactory(() => new(new DbContextOptionsBuilder<ConfigurationContext>()
+            .UseSqlite($"Data Source={Path.Combine(_dir, ConfigurationContext.FileName)};Mode=ReadOnly;Pooling=False").Options));
+        try
+        {
+            await Assert.ThrowsAnyAsync<Exception>(() => new NodeService(readOnly, _values).LoadNodesAsync(_server, CancellationToken.None));
+            Assert.True(File.Exists(legacy));
+
+            // As at a server's first start, the value writer is not started yet.
+            Assert.Equal("Old", (await new NodeService(_factory, new ValueService(_factory)).LoadNodesAsync(_server, CancellationToken.None)).Name);
+            Assert.False(File.Exists(legacy));
+        }
+        finally { File.Delete(legacy); }
     }
 
     [Fact]

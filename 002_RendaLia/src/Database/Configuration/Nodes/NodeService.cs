@@ -66,8 +66,8 @@ public class NodeService
     private async Task CreateNewConfigurationDbAsync(CancellationToken token)
     {
         OutputHelper.Console("Checking for existing bin Configuration.", "LOG");
-        // The old file is read and deleted before the database is migrated, so a failed migration
-        // after this point cannot import it a second time.
+        // The old file is deleted only after its tree is imported, so a failed migration or import
+        // leaves it for the next start.
         var mainHost = CheckForBinaryConfiguration();
         //Create virgin Database
         await using var db = await dao.CreateDbContextAsync(token);
@@ -94,6 +94,7 @@ public class NodeService
             // The imported tree is written as a whole, including every child and its values, in
             // one transaction.
             await AddNewNodeAsync(mainHost, token);
+            File.Delete(Path.Combine(Program.BuildingDir, "Configuration.bin"));
         }
     }
 
@@ -126,7 +127,6 @@ public class NodeService
         {
             var oldConfig =
                 ConfigurationConverterHelper.LoadFromFile(BOSCommon.Helpers.Instance.RendaLiaInstance.Server, oldConfigPath);
-            File.Delete(oldConfigPath);
             return oldConfig;
         }
 
