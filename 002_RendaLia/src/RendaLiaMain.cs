@@ -173,9 +173,11 @@ public class RendaLiaMain : IServer, IServerContext, IHostedService
         {
             await db.Database.MigrateAsync(cancellationToken);
         }
+        // The value writer runs before the load, as a first start's import of an old
+        // configuration file writes its values.
+        _valueService.StartWriter();
         Configuration = await _nodeService.LoadNodesAsync(this, cancellationToken);
         await _nodeService.InitConfigurationAsync(this, Configuration);
-        _valueService.StartWriter();
         _nodeObjectWriteService.StartWriter();
         // A node value that reports a change from now on is queued for the value writer.
         foreach (var host in Configuration.GetNodeWithDescendants().Where(x => x.NodeObject != null))

@@ -206,8 +206,7 @@ public sealed class ConfigurationTreeTests : ConfigurationTreeTestBase
             await Assert.ThrowsAnyAsync<Exception>(() => new NodeService(readOnly, _values).LoadNodesAsync(_server, CancellationToken.None));
             Assert.True(File.Exists(legacy));
 
-            // As at a server's first start, the value writer is not started yet.
-            Assert.Equal("Old", (await new NodeService(_factory, new ValueService(_factory)).LoadNodesAsync(_server, CancellationToken.None)).Name);
+            Assert.Equal("Old", (await LoadAsync()).Name);
             Assert.False(File.Exists(legacy));
         }
         finally { File.Delete(legacy); }

@@ -43,10 +43,6 @@ public class ValueService : IValueService
             ChunkSize = 500,
             MaxInsertRetries = 5,
         };
-        // FlushPendingDataAsync also runs before the first start: the first start's import of an
-        // old configuration file writes its values before the writer is started.
-        _flushSemaphore = new SemaphoreSlim(1, 1);
-        ValueWriterConfiguration = _defaultConfiguration;
     }
 
     private readonly record struct StoredValue(long Id, long NodeId, string Name, bool TypeResolved, object? Value);
