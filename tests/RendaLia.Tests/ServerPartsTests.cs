@@ -1,5 +1,8 @@
+using BOSCommon.Docker;
 using BOSCommon.Helpers.Hardware;
 using BOSCommon.Services.Network;
+using Docker.DotNet.Models;
+using RendaLia.Docker;
 using RendaLia.Helpers;
 using RendaLia.Network;
 using RendaLia.OS;
@@ -84,5 +87,20 @@ public class ServerPartsTests : IDisposable
         StatusLights.Start();
         ResetButton.Start();
         await StatusLights.StopAsync();
+    }
+
+    [Fact]
+    public void ContainerPortBoundOncePerAddressFamilyIsExposedOnce()
+    {
+        var config = new DockerContainerConfig { ContainerName = "web", ImageSource = "web:1", PortBindings =
+        [
+            new DockerPortBinding { ContainerPort = 8080, HostIP = "0.0.0.0", HostPort = 8080 },
+            new DockerPortBinding { ContainerPort = 8080, HostIP = "::", HostPort = 8080 },
+        ] };
+        var build = typeof(DockerContainer).GetMethod("BuildCreateParameters", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!;
+        var parameters = (CreateContainerParameters)build.Invoke(null, [config])!;
+
+        Assert.Equal(["8080/tcp"], parameters.ExposedPorts.Keys);
+        Assert.Equal(["0.0.0.0", "::"], parameters.HostConfig.PortBindings["8080/tcp"].Select(b => b.HostIP));
     }
 }

@@ -169,6 +169,8 @@ namespace RendaLia.Docker
 
                 // Docker muxes stdout/stderr inside one byte stream, so accumulate incoming bytes and emit complete lines.
                 byte[] buffer = new byte[4096];
+                Decoder decoder = Encoding.UTF8.GetDecoder();
+                char[] chars = new char[Encoding.UTF8.GetMaxCharCount(buffer.Length)];
                 string pending = string.Empty;
 
                 while (true)
@@ -180,10 +182,10 @@ namespace RendaLia.Docker
                         break;
                     }
 
-                    // Decoding each chunk on its own can split a multi-byte UTF-8 character that
-                    // straddles two reads. Text after the last newline stays in pending and is
+                    // The decoder keeps a multi-byte UTF-8 character that straddles two reads until
+                    // its last byte arrives. Text after the last newline stays in pending and is
                     // never emitted when the stream ends.
-                    pending += Encoding.UTF8.GetString(buffer, 0, result.Count);
+                    pending += new string(chars, 0, decoder.GetChars(buffer, 0, result.Count, chars, 0));
 
                     int newline;
                     // Emits each complete line without its '\n'. A trailing '\r' from CRLF output
@@ -377,10 +379,11 @@ namespace RendaLia.Docker
                 .GroupBy(p => $"{p.ContainerPort}/{p.Protocol}")
                 .ToDictionary(g => g.Key, g => (IList<PortBinding>)g.Select(p => new PortBinding { HostIP = p.HostIP, HostPort = p.HostPort.ToString() }).ToList());
 
-            // ToDictionary throws on duplicate keys, so two bindings with the same container port
-            // and protocol make this throw. The grouping above accepts such bindings.
+            // Two bindings with the same container port and protocol, such as one per host address
+            // family, expose that port once.
             Dictionary<string, EmptyStruct> exposedPorts = config.PortBindings
                 .Select(p => $"{p.ContainerPort}/{p.Protocol}")
+                .Distinct()
                 .ToDictionary(key => key, _ => new EmptyStruct());
 
             CreateContainerParameters parameters = new CreateContainerParameters
