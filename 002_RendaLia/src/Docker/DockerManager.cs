@@ -78,17 +78,14 @@ namespace RendaLia.Docker
                 return false;
             }
 
-            // The flag is not synchronized, so two concurrent callers could both get past this
-            // check before it is set.
-            if (_installAttempted)
+            // Checked and set in one step before running the script, so only one of several
+            // concurrent callers installs, and a failed or timed-out install is never retried
+            // until BOS restarts.
+            if (Interlocked.Exchange(ref _installAttempted, true))
             {
                 LogDockerStatus(logSource, MessageType.Warning, "Container manager installation was already attempted. Restart BOS to try again.");
                 return false;
             }
-
-            // Set before running the script, so a failed or timed-out install is never retried
-            // until BOS restarts.
-            _installAttempted = true;
 
             LogDockerStatus(logSource, MessageType.Information, "Container manager is not installed. Installing, this can take a few minutes...");
 
