@@ -398,7 +398,7 @@ public abstract class SpeedTestHelper
         EnsureEnv(processStartInfo, "LC_ALL", "C.UTF-8");
         EnsureEnv(processStartInfo, "TERM", "dumb");
 
-        Process process = new Process();
+        using Process process = new Process();
         process.StartInfo = processStartInfo;
         await using CancellationTokenRegistration _ = token.Register(delegate
         {

@@ -63,8 +63,14 @@ namespace RendaLia.Services
             if (enabled)
             {
                 // Turning automatic tests on runs one at once rather than after the rest of the 12
-                // hours.
-                _delayCts?.Cancel(); 
+                // hours. A wait that has just ended has disposed its source already.
+                try
+                {
+                    _delayCts?.Cancel(); 
+                }
+                catch (ObjectDisposedException)
+                {
+                }
             }
         }
 
