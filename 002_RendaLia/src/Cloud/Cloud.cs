@@ -74,9 +74,9 @@ namespace RendaLia.Cloud
             // Sent as "True" or "False", the casing bool.ToString produces.
             data["mono"] = linux.ToString();
             string queryString = data.ToString();
-            // Blocks the calling thread until the response arrives. The status code is not
-            // checked, so an error body goes straight to the deserializer.
-            var result = HttpClient.GetAsync("GetUpdates?" + queryString).GetAwaiter().GetResult().Content.ReadAsStringAsync().GetAwaiter().GetResult();
+            // Blocks the calling thread until the response arrives. An error status throws
+            // HttpRequestException instead of going to the deserializer.
+            var result = HttpClient.GetAsync("GetUpdates?" + queryString).GetAwaiter().GetResult().EnsureSuccessStatusCode().Content.ReadAsStringAsync().GetAwaiter().GetResult();
             return (UpdateData)ResultToObject(result, typeof(UpdateData));
         }
 
