@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.Net;
-using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.Json;
@@ -29,11 +28,16 @@ public sealed class ServerStartTests
     /// </summary>
     internal static (int Http, int Https) WriteSettings()
     {
-        // Both listeners stay open until both ports are taken, so the two differ.
-        var listeners = new[] { new TcpListener(IPAddress.Any, 0), new TcpListener(IPAddress.Any, 0) };
-        Array.ForEach(listeners, l => l.Start());
-        var ports = (((IPEndPoint)listeners[0].LocalEndpoint).Port, ((IPEndPoint)listeners[1].LocalEndpoint).Port);
-        Array.ForEach(listeners, l => l.Stop());
+        // Drawn below the ephemeral range (from 32768), where the other tests' listeners and
+        // connections take their ports, so none takes one before the server binds it.
+        int Free(int other)
+        {
+            while (true)
+                if (Random.Shared.Next(20000, 32000) is var port && port != other && PortAvailability.IsAvailable([IPAddress.Any], port))
+                    return port;
+        }
+        var http = Free(0);
+        var ports = (http, Free(http));
         File.WriteAllText(SettingsPath, $$"""{"HttpPort":{{ports.Item1}},"HttpsPort":{{ports.Item2}}}""");
         return ports;
     }
