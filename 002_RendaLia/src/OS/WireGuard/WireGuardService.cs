@@ -240,7 +240,7 @@ internal sealed class WireGuardService : BackgroundService, IWireGuardConnection
         _trustedNetworkService.Distrust(_fallbackPeerNetwork);
         foreach (IPNetwork network in networks) {
             _trustedNetworkService.Trust(network);
-            if (!_trustedPeerNetworks.Exists(trusted => trusted.PrefixLength == network.PrefixLength && trusted.Prefix.Equals(network.Prefix))) {
+            if (!_trustedPeerNetworks.Exists(trusted => TrustedNetworkService.IsSameNetwork(trusted, network))) {
                 _trustedPeerNetworks.Add(network);
             }
         }

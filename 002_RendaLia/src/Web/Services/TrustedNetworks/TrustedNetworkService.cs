@@ -40,5 +40,5 @@ public class TrustedNetworkService : ITrustedNetworkService
         }
     }
 
-    private static bool IsSameNetwork(IPNetwork network, IPNetwork other) => network.PrefixLength == other.PrefixLength && network.Prefix.Equals(other.Prefix);
+    internal static bool IsSameNetwork(IPNetwork network, IPNetwork other) => network.PrefixLength == other.PrefixLength && network.Prefix.Equals(other.Prefix);
 }
